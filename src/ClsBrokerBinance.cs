@@ -573,7 +573,7 @@ public class ClsBrokerBinance : ClsBroker
     public static async Task<List<QuoteEntry>> apiKlineChuckBinance(string symbol)
     {
         string url = "";
-        string endpoint = "https://fapi.binance.com/fapi/v1/klines?";
+        string endpoint = BinanceEnvironment.Live.UsdFuturesRestAddress + "/fapi/v1/klines?";
         var quotes = new List<QuoteEntry>();
         try
         {

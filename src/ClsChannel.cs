@@ -24,7 +24,7 @@ namespace fenteTo
 
             try
 			{
-				var subscriberService = await SubscriberServiceApiClient.CreateAsync ();
+				var subscriberService = await new SubscriberServiceApiClientBuilder { EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
 
                 TopicName topicName = TopicName.FromProjectTopic(Global.projectId, "clientQ");
 				// subscriptionName is set before the create call so the catch path can still
@@ -42,7 +42,7 @@ namespace fenteTo
 				Global.AddInfo("*** WARNING: overwrite the existed Subscription " + subid + ". ***");
 			}
 
-			var subscriber = await SubscriberClient.CreateAsync(subscriptionName);
+			var subscriber = await new SubscriberClientBuilder { SubscriptionName = subscriptionName, EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
 			Global.AddInfo("Listen to " + subid);
 
 			Global.subscriptionId = subid;
@@ -50,7 +50,7 @@ namespace fenteTo
 			// background.
 			Task startTask = subscriber.StartAsync((message, cancel) =>
 			{
-				string text = Encoding.UTF8.GetString(message.Data.ToArray());
+				string text = System.Text.Encoding.UTF8.GetString(message.Data.ToArray());
                 // Blocks until the command finishes, then always acks, so a command is never
                 // redelivered; RunCommand logs its own failures.
                 Global.monitor.RunCommand(text).Wait();
@@ -74,7 +74,7 @@ namespace fenteTo
 
                     Global.AddInfo("Wait to remove channel " + subId);
 
-                    var subscriberService = SubscriberServiceApiClient.Create();
+                    var subscriberService = new SubscriberServiceApiClientBuilder { EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.Build();
                     var subscriptionName = new SubscriptionName(projectId, subId);
 
                     await subscriberService.DeleteSubscriptionAsync(subscriptionName);

@@ -124,7 +124,7 @@ namespace fenteTo
 		public async Task LoadAccountData(string workerId)
 		{
 			var doc = await db.Collection("StgPool").Document(workerId).GetSnapshotAsync();
-			var account = doc.FSGetString("account");
+			var account = ClsUtil.FSGetString(doc, "account");
 
 			doc = await db.Collection("Account").Document(account).GetSnapshotAsync();
 

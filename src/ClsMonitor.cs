@@ -57,7 +57,7 @@ namespace fenteTo
             TopicName topicName = TopicName.FromProjectTopic(projectId, topicId);
 
             if (_publisher == null)
-                _publisher = await PublisherClient.CreateAsync(topicName);
+                _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
 
             await _publisher.PublishAsync(msg);
         }

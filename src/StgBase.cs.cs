@@ -551,7 +551,7 @@ namespace fenteTo
         }
 
         //---------------------------
-        public decimal 計算浮動淨值(decimal price, decimal price2)
+        public decimal 計算浮動淨值(decimal price, decimal price2 = 0)
         {
             decimal unit = Global.setting.GetUnit(交易貨幣);
             decimal capital = 現金部位 + 總口數 * price * unit;               // 倉
@@ -564,7 +564,7 @@ namespace fenteTo
         }
 
         //---------------------------
-        public decimal 更新資金淨值(decimal price, decimal price2)
+        public decimal 更新資金淨值(decimal price, decimal price2 = 0)
         {
             decimal unit = Global.setting.GetUnit(交易貨幣);
 
@@ -728,7 +728,7 @@ namespace fenteTo
             string docId = 編號.ToString();
             DocumentReference doc = db.Collection("StgPool").Document(docId);
             await Global.firestore.StoreToDb(doc, data, retryTimes);    // 多重試幾次
-            await Global.monitor.SendStatus(this, "update");
+            await Global.monitor.SendStatus(this, "update", "running");
         }
 
         //---------------------

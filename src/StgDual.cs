@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using static sylaTor.QueItemP;
 
 #pragma warning disable IDE1006
 

@@ -2,8 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Binance.Net.Interfaces;
-using static sylaTor.QueItemP;
 
 #pragma warning disable IDE1006
 

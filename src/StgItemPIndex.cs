@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using Newtonsoft.Json;
-using static sylaTor.QueItemP;
 
 #pragma warning disable IDE1006
 #pragma warning disable IDE0060

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using static sylaTor.QueItemP;
 
 namespace fenteTo
 {

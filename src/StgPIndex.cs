@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using static sylaTor.QueItemP;
 
 #pragma warning disable IDE0060
 #pragma warning disable IDE1006

@@ -147,17 +147,4 @@ namespace fenteTo {
             }
         }
     }
-
-    public class StgItem價格突破 : StgItemBase {
-        [Newtonsoft.Json.JsonIgnore, Browsable(false)]
-        public Stg價格突破 stg {
-            get { return xStg as Stg價格突破; }
-        }
-
-        public StgItem價格突破() : base() {
-            啟動時間 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            下單數 = 0M;
-            部位 = 0;
-        }
-    }
 }

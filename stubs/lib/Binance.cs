@@ -1,0 +1,548 @@
+// Stand-in for Binance.Net, which is not served here: the clients, models and enums that src/
+// calls, doing real REST and WebSocket calls against the exchange stand-in (stubs/server). Its
+// address comes from the environment variable BINANCE_STANDIN_URL (default http://localhost:5080),
+// which BinanceEnvironment.Live and .Testnet both carry.
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using Binance.Net.Enums;
+using Binance.Net.Objects.Models;
+using Binance.Net.Objects.Models.Futures;
+using Binance.Net.Objects.Models.Spot;
+using Binance.Net.Objects.Models.Spot.Socket;
+using CryptoExchange.Net.Authentication;
+using CryptoExchange.Net.Objects;
+using CryptoExchange.Net.Objects.Sockets;
+using Newtonsoft.Json.Linq;
+
+namespace Binance.Net
+{
+    public class BinanceEnvironment
+    {
+        private BinanceEnvironment(string name) => Name = name;
+
+        public string Name { get; }
+        public string UsdFuturesRestAddress
+        {
+            get
+            {
+                var url = Environment.GetEnvironmentVariable("BINANCE_STANDIN_URL");
+                return (string.IsNullOrEmpty(url) ? "http://localhost:5080" : url).TrimEnd('/');
+            }
+        }
+        internal string SocketAddress => "ws" + UsdFuturesRestAddress.Substring(4);
+
+        public static BinanceEnvironment Live { get; } = new BinanceEnvironment("live");
+        public static BinanceEnvironment Testnet { get; } = new BinanceEnvironment("testnet");
+    }
+}
+
+namespace Binance.Net.Enums
+{
+    public enum OrderSide { Buy, Sell }
+    public enum FuturesOrderType { Limit, Market }
+    public enum TimeInForce { GoodTillCanceled, ImmediateOrCancel, FillOrKill }
+    public enum PositionSide { Both, Long, Short }
+    public enum OrderStatus { New, PartiallyFilled, Filled, Canceled, Rejected, Expired }
+    public enum KlineInterval { OneMinute = 60 }
+}
+
+namespace Binance.Net.Objects.Models
+{
+    public class BinanceStreamEvent
+    {
+        public string Event { get; set; }
+        public DateTime EventTime { get; set; }
+    }
+
+    public class BinanceOrderBookEntry
+    {
+        public decimal Price { get; set; }
+        public decimal Quantity { get; set; }
+    }
+}
+
+namespace Binance.Net.Objects.Models.Spot
+{
+    public class BinanceSpotKline
+    {
+        public DateTime OpenTime { get; set; }
+        public decimal OpenPrice { get; set; }
+    }
+}
+
+namespace Binance.Net.Objects.Models.Spot.Socket
+{
+    public class BinanceStreamAggregatedTrade
+    {
+        public long Id { get; set; }
+        public string Symbol { get; set; }
+        public decimal Price { get; set; }
+        public decimal Quantity { get; set; }
+        public DateTime TradeTime { get; set; }
+    }
+}
+
+namespace Binance.Net.Objects.Models.Futures
+{
+    public class BinanceFuturesOrderBook
+    {
+        public string Symbol { get; set; }
+        public List<BinanceOrderBookEntry> Bids { get; set; }
+        public List<BinanceOrderBookEntry> Asks { get; set; }
+    }
+
+    public class BinanceFuturesAccountAsset
+    {
+        public string Asset { get; set; }
+        public decimal WalletBalance { get; set; }
+        public decimal AvailableBalance { get; set; }
+        public decimal UnrealizedPnl { get; set; }
+    }
+
+    public class BinancePositionInfo
+    {
+        public string Symbol { get; set; }
+        public decimal Quantity { get; set; }
+        public decimal EntryPrice { get; set; }
+    }
+
+    public class BinanceFuturesAccountInfo
+    {
+        public decimal TotalWalletBalance { get; set; }
+        public decimal AvailableBalance { get; set; }
+        public decimal TotalUnrealizedProfit { get; set; }
+        public List<BinanceFuturesAccountAsset> Assets { get; set; }
+        public List<BinancePositionInfo> Positions { get; set; }
+    }
+
+    public class BinanceUsdFuturesOrder
+    {
+        public long Id { get; set; }
+        public string ClientOrderId { get; set; }
+        public string Symbol { get; set; }
+        public OrderSide Side { get; set; }
+        public FuturesOrderType Type { get; set; }
+        public OrderStatus Status { get; set; }
+        public decimal Price { get; set; }
+        public decimal Quantity { get; set; }
+        public decimal QuantityFilled { get; set; }
+        public decimal AveragePrice { get; set; }
+    }
+}
+
+namespace Binance.Net.Clients
+{
+    public class BinanceRestOptions
+    {
+        public ApiCredentials ApiCredentials { get; set; }
+        public BinanceEnvironment Environment { get; set; } = BinanceEnvironment.Live;
+    }
+
+    public class BinanceSocketOptions
+    {
+        public ApiCredentials ApiCredentials { get; set; }
+        public BinanceEnvironment Environment { get; set; } = BinanceEnvironment.Live;
+    }
+
+    public class BinanceRestClient
+    {
+        private static BinanceRestOptions _defaults = new BinanceRestOptions();
+
+        public static void SetDefaultOptions(Action<BinanceRestOptions> configure)
+        {
+            var options = new BinanceRestOptions();
+            configure(options);
+            _defaults = options;
+        }
+
+        public BinanceRestClient()
+        {
+            var http = new BinanceHttp(_defaults.ApiCredentials, _defaults.Environment);
+            UsdFuturesApi = new BinanceRestClientUsdFuturesApi(http);
+            SpotApi = new BinanceRestClientSpotApi(http);
+        }
+
+        public BinanceRestClientUsdFuturesApi UsdFuturesApi { get; }
+        public BinanceRestClientSpotApi SpotApi { get; }
+    }
+
+    /// <summary>Sends one REST call; what the exchange refuses comes back as an Error, never thrown.</summary>
+    internal sealed class BinanceHttp
+    {
+        private static readonly HttpClient Client = new HttpClient();
+        private readonly ApiCredentials _credentials;
+        private readonly BinanceEnvironment _environment;
+
+        internal BinanceHttp(ApiCredentials credentials, BinanceEnvironment environment)
+        {
+            _credentials = credentials;
+            _environment = environment ?? BinanceEnvironment.Live;
+        }
+
+        internal async Task<WebCallResult<T>> Send<T>(HttpMethod method, string path, Dictionary<string, object> query, bool signed, Func<JToken, T> parse)
+        {
+            try
+            {
+                var parts = (query ?? new Dictionary<string, object>()).Where(kv => kv.Value != null)
+                    .Select(kv => kv.Key + "=" + Uri.EscapeDataString(Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture)))
+                    .ToList();
+                var request = new HttpRequestMessage(method, _environment.UsdFuturesRestAddress + path);
+                if (signed)
+                {
+                    if (_credentials == null)
+                        return new WebCallResult<T>(default, new Error(-2014, "No credentials provided for private call."));
+                    parts.Add("timestamp=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_credentials.Secret));
+                    var signature = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(string.Join("&", parts)))).ToLowerInvariant();
+                    parts.Add("signature=" + signature);
+                    request.Headers.Add("X-MBX-APIKEY", _credentials.Key);
+                }
+                if (parts.Count > 0)
+                    request.RequestUri = new Uri(request.RequestUri + "?" + string.Join("&", parts));
+                using var response = await Client.SendAsync(request);
+                var body = await response.Content.ReadAsStringAsync();
+                var token = string.IsNullOrEmpty(body) ? JValue.CreateNull() : JToken.Parse(body);
+                if (!response.IsSuccessStatusCode)
+                    return new WebCallResult<T>(default, new Error((int?) token["code"], (string) token["msg"] ?? response.ReasonPhrase));
+                return new WebCallResult<T>(parse(token), null);
+            }
+            catch (Exception ex)
+            {
+                return new WebCallResult<T>(default, new Error(null, ex.Message));
+            }
+        }
+
+        internal static DateTime Time(JToken ms) => DateTimeOffset.FromUnixTimeMilliseconds((long) ms).UtcDateTime;
+
+        internal static BinanceUsdFuturesOrder ParseOrder(JToken t) => new BinanceUsdFuturesOrder
+        {
+            Id = (long) t["orderId"],
+            ClientOrderId = (string) t["clientOrderId"],
+            Symbol = (string) t["symbol"],
+            Side = (string) t["side"] == "BUY" ? OrderSide.Buy : OrderSide.Sell,
+            Type = (string) t["type"] == "LIMIT" ? FuturesOrderType.Limit : FuturesOrderType.Market,
+            Status = ParseStatus((string) t["status"]),
+            Price = (decimal) t["price"],
+            Quantity = (decimal) t["origQty"],
+            QuantityFilled = (decimal) t["executedQty"],
+            AveragePrice = (decimal) t["avgPrice"],
+        };
+
+        private static OrderStatus ParseStatus(string s) => s switch
+        {
+            "FILLED" => OrderStatus.Filled,
+            "PARTIALLY_FILLED" => OrderStatus.PartiallyFilled,
+            "CANCELED" => OrderStatus.Canceled,
+            "REJECTED" => OrderStatus.Rejected,
+            "EXPIRED" => OrderStatus.Expired,
+            _ => OrderStatus.New,
+        };
+
+        internal static string Side(OrderSide side) => side == OrderSide.Buy ? "BUY" : "SELL";
+    }
+
+    public class BinanceRestClientUsdFuturesApi
+    {
+        internal BinanceRestClientUsdFuturesApi(BinanceHttp http)
+        {
+            ExchangeData = new BinanceRestClientUsdFuturesApiExchangeData(http);
+            Account = new BinanceRestClientUsdFuturesApiAccount(http);
+            Trading = new BinanceRestClientUsdFuturesApiTrading(http);
+        }
+
+        public BinanceRestClientUsdFuturesApiExchangeData ExchangeData { get; }
+        public BinanceRestClientUsdFuturesApiAccount Account { get; }
+        public BinanceRestClientUsdFuturesApiTrading Trading { get; }
+    }
+
+    public class BinanceRestClientUsdFuturesApiExchangeData
+    {
+        private readonly BinanceHttp _http;
+        internal BinanceRestClientUsdFuturesApiExchangeData(BinanceHttp http) => _http = http;
+
+        public Task<WebCallResult<DateTime>> GetServerTimeAsync(CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Get, "/fapi/v1/time", null, false, t => BinanceHttp.Time(t["serverTime"]));
+
+        public Task<WebCallResult<BinanceFuturesOrderBook>> GetOrderBookAsync(string symbol, int? limit = null, CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Get, "/fapi/v1/depth", new Dictionary<string, object> { ["symbol"] = symbol, ["limit"] = limit }, false, t => new BinanceFuturesOrderBook
+            {
+                Symbol = symbol,
+                Bids = t["bids"].Select(Entry).ToList(),
+                Asks = t["asks"].Select(Entry).ToList(),
+            });
+
+        private static BinanceOrderBookEntry Entry(JToken e) => new BinanceOrderBookEntry { Price = (decimal) e[0], Quantity = (decimal) e[1] };
+    }
+
+    public class BinanceRestClientUsdFuturesApiAccount
+    {
+        private readonly BinanceHttp _http;
+        internal BinanceRestClientUsdFuturesApiAccount(BinanceHttp http) => _http = http;
+
+        public Task<WebCallResult<BinanceFuturesAccountInfo>> GetAccountInfoV2Async(CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Get, "/fapi/v2/account", null, true, t => new BinanceFuturesAccountInfo
+            {
+                TotalWalletBalance = (decimal) t["totalWalletBalance"],
+                AvailableBalance = (decimal) t["availableBalance"],
+                TotalUnrealizedProfit = (decimal) t["totalUnrealizedProfit"],
+                Assets = t["assets"].Select(a => new BinanceFuturesAccountAsset
+                {
+                    Asset = (string) a["asset"],
+                    WalletBalance = (decimal) a["walletBalance"],
+                    AvailableBalance = (decimal) a["availableBalance"],
+                    UnrealizedPnl = (decimal) a["unrealizedProfit"],
+                }).ToList(),
+                Positions = t["positions"].Select(p => new BinancePositionInfo
+                {
+                    Symbol = (string) p["symbol"],
+                    Quantity = (decimal) p["positionAmt"],
+                    EntryPrice = (decimal) p["entryPrice"],
+                }).ToList(),
+            });
+
+        public Task<WebCallResult<string>> StartUserStreamAsync(CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Post, "/fapi/v1/listenKey", null, true, t => (string) t["listenKey"]);
+
+        public Task<WebCallResult<object>> KeepAliveUserStreamAsync(string listenKey, CancellationToken ct = default) =>
+            _http.Send<object>(HttpMethod.Put, "/fapi/v1/listenKey", new Dictionary<string, object> { ["listenKey"] = listenKey }, true, t => null);
+    }
+
+    public class BinanceRestClientUsdFuturesApiTrading
+    {
+        private readonly BinanceHttp _http;
+        internal BinanceRestClientUsdFuturesApiTrading(BinanceHttp http) => _http = http;
+
+        public Task<WebCallResult<BinanceUsdFuturesOrder>> PlaceOrderAsync(string symbol, OrderSide side, FuturesOrderType type, decimal? quantity,
+            decimal? price = null, PositionSide? positionSide = null, TimeInForce? timeInForce = null, bool? reduceOnly = null,
+            string newClientOrderId = null, CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Post, "/fapi/v1/order", new Dictionary<string, object>
+            {
+                ["symbol"] = symbol,
+                ["side"] = BinanceHttp.Side(side),
+                ["type"] = type == FuturesOrderType.Limit ? "LIMIT" : "MARKET",
+                ["quantity"] = quantity,
+                ["price"] = price,
+                ["timeInForce"] = timeInForce == null ? null : "GTC",
+                ["newClientOrderId"] = newClientOrderId,
+            }, true, BinanceHttp.ParseOrder);
+
+        public Task<WebCallResult<BinanceUsdFuturesOrder>> GetOrderAsync(string symbol, long? orderId = null, CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Get, "/fapi/v1/order", new Dictionary<string, object> { ["symbol"] = symbol, ["orderId"] = orderId }, true, BinanceHttp.ParseOrder);
+
+        public Task<WebCallResult<BinanceUsdFuturesOrder>> EditOrderAsync(string symbol, OrderSide side, decimal quantity, decimal? price = null,
+            long? orderId = null, CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Put, "/fapi/v1/order", new Dictionary<string, object>
+            {
+                ["symbol"] = symbol,
+                ["side"] = BinanceHttp.Side(side),
+                ["quantity"] = quantity,
+                ["price"] = price,
+                ["orderId"] = orderId,
+            }, true, BinanceHttp.ParseOrder);
+
+        public Task<WebCallResult<BinanceUsdFuturesOrder>> CancelOrderAsync(string symbol, long? orderId = null, CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Delete, "/fapi/v1/order", new Dictionary<string, object> { ["symbol"] = symbol, ["orderId"] = orderId }, true, BinanceHttp.ParseOrder);
+    }
+
+    public class BinanceRestClientSpotApi
+    {
+        internal BinanceRestClientSpotApi(BinanceHttp http) => ExchangeData = new BinanceRestClientSpotApiExchangeData(http);
+        public BinanceRestClientSpotApiExchangeData ExchangeData { get; }
+    }
+
+    public class BinanceRestClientSpotApiExchangeData
+    {
+        private readonly BinanceHttp _http;
+        internal BinanceRestClientSpotApiExchangeData(BinanceHttp http) => _http = http;
+
+        public Task<WebCallResult<IEnumerable<BinanceSpotKline>>> GetKlinesAsync(string symbol, KlineInterval interval, DateTime? startTime = null,
+            DateTime? endTime = null, int? limit = null, CancellationToken ct = default) =>
+            _http.Send(HttpMethod.Get, "/api/v3/klines", new Dictionary<string, object>
+            {
+                ["symbol"] = symbol,
+                ["interval"] = "1m",
+                ["startTime"] = startTime == null ? null : new DateTimeOffset(startTime.Value).ToUnixTimeMilliseconds(),
+                ["endTime"] = endTime == null ? null : new DateTimeOffset(endTime.Value).ToUnixTimeMilliseconds(),
+                ["limit"] = limit,
+            }, false, t => (IEnumerable<BinanceSpotKline>) t.Select(k => new BinanceSpotKline { OpenTime = BinanceHttp.Time(k[0]), OpenPrice = (decimal) k[1] }).ToList());
+    }
+
+    public class BinanceSocketClient : IDisposable
+    {
+        private static BinanceSocketOptions _defaults = new BinanceSocketOptions();
+        private readonly List<Stream> _streams = new List<Stream>();
+        private int _nextId;
+
+        public static void SetDefaultOptions(Action<BinanceSocketOptions> configure)
+        {
+            var options = new BinanceSocketOptions();
+            configure(options);
+            _defaults = options;
+        }
+
+        public BinanceSocketClient()
+        {
+            UsdFuturesApi = new BinanceSocketClientUsdFuturesApi(this);
+            SpotApi = new BinanceSocketClientSpotApi(this);
+        }
+
+        public BinanceSocketClientUsdFuturesApi UsdFuturesApi { get; }
+        public BinanceSocketClientSpotApi SpotApi { get; }
+
+        /// <summary>One WebSocket a subscription; each message goes to the handler on the receive loop.</summary>
+        internal async Task<CallResult<UpdateSubscription>> Subscribe(string path, Action<JObject> onMessage)
+        {
+            var stream = new Stream { Socket = new ClientWebSocket() };
+            try
+            {
+                var env = _defaults.Environment ?? BinanceEnvironment.Live;
+                await stream.Socket.ConnectAsync(new Uri(env.SocketAddress + path), CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                stream.Socket.Dispose();
+                return new CallResult<UpdateSubscription>(null, new Error(null, ex.Message));
+            }
+            lock (_streams) _streams.Add(stream);
+            stream.Loop = Task.Run(() => Receive(stream, onMessage));
+            return new CallResult<UpdateSubscription>(new UpdateSubscription(Interlocked.Increment(ref _nextId), () => Close(stream)), null);
+        }
+
+        private static async Task Receive(Stream stream, Action<JObject> onMessage)
+        {
+            var buffer = new byte[8192];
+            var text = new StringBuilder();
+            try
+            {
+                while (stream.Socket.State == WebSocketState.Open)
+                {
+                    var r = await stream.Socket.ReceiveAsync(buffer, stream.Cancel.Token);
+                    if (r.MessageType == WebSocketMessageType.Close) break;
+                    text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                    if (!r.EndOfMessage) continue;
+                    var json = text.ToString();
+                    text.Clear();
+                    try
+                    {
+                        onMessage(JObject.Parse(json));
+                    }
+                    catch (Exception)
+                    {
+                        // A failing handler does not end the subscription.
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Closed or cancelled.
+            }
+        }
+
+        private async Task Close(Stream stream)
+        {
+            lock (_streams) _streams.Remove(stream);
+            try
+            {
+                if (stream.Socket.State == WebSocketState.Open)
+                    await stream.Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+            }
+            catch (Exception)
+            {
+            }
+            stream.Cancel.Cancel();
+            stream.Socket.Dispose();
+        }
+
+        public async Task UnsubscribeAllAsync()
+        {
+            List<Stream> all;
+            lock (_streams) all = _streams.ToList();
+            foreach (var s in all)
+                await Close(s);
+        }
+
+        public void Dispose()
+        {
+            UnsubscribeAllAsync().Wait();
+        }
+
+        internal static Task<CallResult<UpdateSubscription>> SubscribeTrades(BinanceSocketClient client, string path, string symbol,
+            Action<DataEvent<BinanceStreamAggregatedTrade>> onMessage) =>
+            client.Subscribe(path + symbol.ToLowerInvariant() + "@aggTrade", m =>
+            {
+                var trade = new BinanceStreamAggregatedTrade
+                {
+                    Id = (long) m["a"],
+                    Symbol = (string) m["s"],
+                    Price = (decimal) m["p"],
+                    Quantity = (decimal) m["q"],
+                    TradeTime = BinanceHttp.Time(m["T"]),
+                };
+                onMessage(new DataEvent<BinanceStreamAggregatedTrade>(trade, trade.Symbol, DateTime.UtcNow));
+            });
+
+        private sealed class Stream
+        {
+            public ClientWebSocket Socket;
+            public Task Loop;
+            public readonly CancellationTokenSource Cancel = new CancellationTokenSource();
+        }
+    }
+
+    public class BinanceSocketClientUsdFuturesApi
+    {
+        internal BinanceSocketClientUsdFuturesApi(BinanceSocketClient client)
+        {
+            ExchangeData = new BinanceSocketClientUsdFuturesApiExchangeData(client);
+            Account = new BinanceSocketClientUsdFuturesApiAccount(client);
+        }
+
+        public BinanceSocketClientUsdFuturesApiExchangeData ExchangeData { get; }
+        public BinanceSocketClientUsdFuturesApiAccount Account { get; }
+    }
+
+    public class BinanceSocketClientUsdFuturesApiExchangeData
+    {
+        private readonly BinanceSocketClient _client;
+        internal BinanceSocketClientUsdFuturesApiExchangeData(BinanceSocketClient client) => _client = client;
+
+        public Task<CallResult<UpdateSubscription>> SubscribeToAggregatedTradeUpdatesAsync(string symbol, Action<DataEvent<BinanceStreamAggregatedTrade>> onMessage,
+            CancellationToken ct = default) => BinanceSocketClient.SubscribeTrades(_client, "/ws/", symbol, onMessage);
+    }
+
+    public class BinanceSocketClientUsdFuturesApiAccount
+    {
+        private readonly BinanceSocketClient _client;
+        internal BinanceSocketClientUsdFuturesApiAccount(BinanceSocketClient client) => _client = client;
+
+        /// <summary>Only the listen-key-expired event is handed on; the other handlers are taken for their place.</summary>
+        public Task<CallResult<UpdateSubscription>> SubscribeToUserDataUpdatesAsync(string listenKey,
+            Action<DataEvent<BinanceStreamEvent>> onLeverageUpdate, Action<DataEvent<BinanceStreamEvent>> onMarginUpdate,
+            Action<DataEvent<BinanceStreamEvent>> onAccountUpdate, Action<DataEvent<BinanceStreamEvent>> onOrderUpdate,
+            Action<DataEvent<BinanceStreamEvent>> onTradeUpdate, Action<DataEvent<BinanceStreamEvent>> onListenKeyExpired,
+            Action<DataEvent<BinanceStreamEvent>> onStrategyUpdate, Action<DataEvent<BinanceStreamEvent>> onGridUpdate,
+            Action<DataEvent<BinanceStreamEvent>> onConditionalOrderTriggerRejectUpdate, CancellationToken ct = default) =>
+            _client.Subscribe("/ws/" + listenKey, m =>
+            {
+                if ((string) m["e"] != "listenKeyExpired" || onListenKeyExpired == null) return;
+                var ev = new BinanceStreamEvent { Event = "listenKeyExpired", EventTime = BinanceHttp.Time(m["E"]) };
+                onListenKeyExpired(new DataEvent<BinanceStreamEvent>(ev, null, DateTime.UtcNow));
+            });
+    }
+
+    public class BinanceSocketClientSpotApi
+    {
+        internal BinanceSocketClientSpotApi(BinanceSocketClient client) => ExchangeData = new BinanceSocketClientSpotApiExchangeData(client);
+        public BinanceSocketClientSpotApiExchangeData ExchangeData { get; }
+    }
+
+    public class BinanceSocketClientSpotApiExchangeData
+    {
+        private readonly BinanceSocketClient _client;
+        internal BinanceSocketClientSpotApiExchangeData(BinanceSocketClient client) => _client = client;
+
+        public Task<CallResult<UpdateSubscription>> SubscribeToAggregatedTradeUpdatesAsync(string symbol, Action<DataEvent<BinanceStreamAggregatedTrade>> onMessage,
+            CancellationToken ct = default) => BinanceSocketClient.SubscribeTrades(_client, "/spot/ws/", symbol, onMessage);
+    }
+}
