@@ -1,0 +1,353 @@
+// Stand-in for the exchange (Binance USD-M futures and spot, as the Binance.Net stand-in calls it):
+// it replays a trades file to the trade subscribers, fills orders against the replayed prices,
+// keeps each configured account's balance and positions, and serves hourly klines from a history
+// file. Lines of the trades file whose symbol has a '-' (BTC-USD) go to the Coinbase relay.
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
+
+namespace StandInServer
+{
+    public sealed record ReplayTrade(DateTime Time, string Symbol, decimal Price);
+
+    public sealed class ExchangeAccount
+    {
+        public string ApiKey { get; set; }
+        public string Secret { get; set; }
+        public decimal Balance { get; set; }
+        public readonly Dictionary<string, (decimal Qty, decimal Entry)> Positions = new();
+    }
+
+    public sealed class ExchangeOrder
+    {
+        public long Id;
+        public string ClientOrderId, Symbol, Side, Type, Status = "NEW";
+        public decimal Price, Quantity, Filled, AvgPrice;
+        public ExchangeAccount Owner;
+    }
+
+    public sealed class Exchange
+    {
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        private readonly object _lock = new();
+        private readonly List<ReplayTrade> _trades;
+        private readonly List<ReplayTrade> _history;
+        private readonly Dictionary<string, decimal> _last = new();
+        private readonly Dictionary<string, ExchangeAccount> _accounts;
+        private readonly Dictionary<long, ExchangeOrder> _orders = new();
+        private readonly ConcurrentDictionary<WebSocket, (string Topic, SemaphoreSlim Gate)> _subscribers = new();
+        private readonly int _startDelay, _pace;
+        private long _nextOrder = 1000000, _nextTrade;
+        private int _replayStarted;
+
+        public Exchange(IConfiguration config)
+        {
+            _trades = ReadTrades(config["Exchange:TradesFile"] ?? "replay/trades.csv");
+            _history = ReadTrades(config["Exchange:HistoryFile"] ?? "replay/history.csv");
+            _startDelay = int.Parse(config["Exchange:StartDelay"] ?? "20", Inv);
+            _pace = int.Parse(config["Exchange:Pace"] ?? "1000", Inv);
+            _accounts = config.GetSection("Exchange:Accounts").GetChildren()
+                .Select(s => new ExchangeAccount { ApiKey = s["ApiKey"], Secret = s["Secret"], Balance = decimal.Parse(s["Balance"] ?? "0", Inv) })
+                .ToDictionary(a => a.ApiKey);
+            foreach (var t in _trades.Where(t => !_last.ContainsKey(t.Symbol)))
+                _last[t.Symbol] = t.Price;
+            Log($"Exchange: {_trades.Count} trades to replay, {_history.Count} hourly klines, {_accounts.Count} accounts.");
+        }
+
+        public static void Log(string msg) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {msg}");
+
+        /// <summary>A line is "time,symbol,price", time in UTC as yyyy-MM-dd HH:mm:ss; '#' starts a comment.</summary>
+        public static List<ReplayTrade> ReadTrades(string path)
+        {
+            var file = File.Exists(path) ? path : Path.Combine(AppContext.BaseDirectory, path);
+            return File.ReadAllLines(file)
+                .Select(l => l.Split('#')[0].Trim())
+                .Where(l => l.Length > 0)
+                .Select(l => l.Split(','))
+                .Select(p => new ReplayTrade(DateTime.Parse(p[0].Trim(), Inv, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal), p[1].Trim(), decimal.Parse(p[2].Trim(), Inv)))
+                .ToList();
+        }
+
+        // ---------------- replay ----------------
+
+        /// <summary>Trade streams (ws), the user stream (a listen key) and the Coinbase relay ("coinbase") share this.</summary>
+        public async Task Serve(HttpContext context, string topic)
+        {
+            if (!context.WebSockets.IsWebSocketRequest)
+            {
+                context.Response.StatusCode = 400;
+                return;
+            }
+            using var ws = await context.WebSockets.AcceptWebSocketAsync();
+            _subscribers[ws] = (topic, new SemaphoreSlim(1));
+            Log($"Subscribed {topic}");
+            if (!topic.StartsWith("lk-") && Interlocked.Exchange(ref _replayStarted, 1) == 0)
+                _ = Task.Run(Replay);
+            var buffer = new byte[1024];
+            try
+            {
+                while (ws.State == WebSocketState.Open)
+                {
+                    var r = await ws.ReceiveAsync(buffer, context.RequestAborted);
+                    if (r.MessageType == WebSocketMessageType.Close) break;
+                }
+            }
+            catch (Exception)
+            {
+            }
+            _subscribers.TryRemove(ws, out _);
+            Log($"Unsubscribed {topic}");
+        }
+
+        private async Task Replay()
+        {
+            Log($"Replay starts in {_startDelay} s.");
+            await Task.Delay(_startDelay * 1000);
+            foreach (var t in _trades)
+            {
+                await Task.Delay(_pace);
+                await OnTrade(t);
+            }
+            Log("Replay ended.");
+        }
+
+        private async Task OnTrade(ReplayTrade t)
+        {
+            lock (_lock)
+            {
+                _last[t.Symbol] = t.Price;
+                foreach (var o in _orders.Values.Where(o => o.Status == "NEW" && o.Symbol == t.Symbol && Reaches(o, t.Price)).ToList())
+                    Fill(o, o.Price);
+            }
+            long ms = new DateTimeOffset(t.Time).ToUnixTimeMilliseconds();
+            string msg, topic;
+            if (t.Symbol.Contains('-'))
+            {
+                topic = "coinbase";
+                msg = JsonConvert.SerializeObject(new { type = "ticker", product_id = t.Symbol, price = t.Price.ToString(Inv), time = t.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", Inv) });
+            }
+            else
+            {
+                topic = t.Symbol.ToLowerInvariant() + "@aggTrade";
+                msg = JsonConvert.SerializeObject(new { e = "aggTrade", E = ms, s = t.Symbol, a = Interlocked.Increment(ref _nextTrade), p = t.Price.ToString(Inv), q = "1", T = ms, m = false });
+            }
+            foreach (var (ws, sub) in _subscribers.Where(kv => kv.Value.Topic == topic).Select(kv => (kv.Key, kv.Value)))
+            {
+                await sub.Gate.WaitAsync();
+                try
+                {
+                    await ws.SendAsync(Encoding.UTF8.GetBytes(msg), WebSocketMessageType.Text, true, CancellationToken.None);
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    sub.Gate.Release();
+                }
+            }
+        }
+
+        private static bool Reaches(ExchangeOrder o, decimal price) => o.Side == "BUY" ? price <= o.Price : price >= o.Price;
+
+        // ---------------- accounts and orders (under _lock) ----------------
+
+        private void Fill(ExchangeOrder o, decimal price)
+        {
+            decimal q = o.Side == "BUY" ? o.Quantity : -o.Quantity;
+            var acc = o.Owner;
+            acc.Positions.TryGetValue(o.Symbol, out var p);
+            if (p.Qty == 0 || Math.Sign(p.Qty) == Math.Sign(q))
+                p = (p.Qty + q, (p.Entry * Math.Abs(p.Qty) + price * Math.Abs(q)) / (Math.Abs(p.Qty) + Math.Abs(q)));
+            else
+            {
+                // Closing realises the profit into the balance; a flip opens the rest at this price.
+                decimal closed = Math.Min(Math.Abs(q), Math.Abs(p.Qty));
+                acc.Balance += closed * (price - p.Entry) * Math.Sign(p.Qty);
+                decimal qty = p.Qty + q;
+                p = (qty, qty == 0 ? 0 : Math.Sign(qty) == Math.Sign(q) ? price : p.Entry);
+            }
+            acc.Positions[o.Symbol] = p;
+            o.Status = "FILLED";
+            o.Filled = o.Quantity;
+            o.AvgPrice = price;
+            Log($"Filled order {o.Id} {o.Side} {o.Quantity} {o.Symbol} @{price} (position {p.Qty})");
+        }
+
+        private static IResult Fail(int status, int code, string msg) => Results.Json(new { code, msg }, statusCode: status);
+
+        private static object OrderJson(ExchangeOrder o) => new
+        {
+            orderId = o.Id, clientOrderId = o.ClientOrderId, symbol = o.Symbol, side = o.Side, type = o.Type, status = o.Status,
+            price = o.Price.ToString(Inv), origQty = o.Quantity.ToString(Inv), executedQty = o.Filled.ToString(Inv), avgPrice = o.AvgPrice.ToString(Inv),
+        };
+
+        /// <summary>The API key must be configured and the HMAC-SHA256 signature of the query made with its secret.</summary>
+        private ExchangeAccount Authenticate(HttpRequest request, out IResult error)
+        {
+            error = null;
+            if (!_accounts.TryGetValue(request.Headers["X-MBX-APIKEY"].ToString(), out var acc))
+            {
+                error = Fail(401, -2015, "Invalid API-key, IP, or permissions for action.");
+                return null;
+            }
+            var query = request.QueryString.Value ?? "";
+            int at = query.IndexOf("&signature=", StringComparison.Ordinal);
+            using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(acc.Secret ?? ""));
+            if (at < 0 || Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(query.Substring(1, at - 1)))).ToLowerInvariant() != query.Substring(at + 11))
+            {
+                error = Fail(400, -1022, "Signature for this request is not valid.");
+                return null;
+            }
+            return acc;
+        }
+
+        private static decimal? Dec(HttpRequest r, string name) =>
+            decimal.TryParse(r.Query[name].ToString(), NumberStyles.Number, Inv, out var d) ? d : null;
+
+        public void Map(IEndpointRouteBuilder app, string host)
+        {
+            app.MapGet("/fapi/v1/time", () => Results.Json(new { serverTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() })).RequireHost(host);
+
+            app.MapGet("/fapi/v1/depth", (HttpRequest r) =>
+            {
+                string symbol = r.Query["symbol"];
+                lock (_lock)
+                {
+                    if (!_last.TryGetValue(symbol, out var last)) return Fail(400, -1121, "Invalid symbol.");
+                    // Best bid and ask one hundredth of a percent around the last trade price.
+                    decimal step = Math.Round(last * 0.0001m, 8);
+                    var bids = Enumerable.Range(1, 5).Select(i => new[] { (last - i * step).ToString(Inv), "1" });
+                    var asks = Enumerable.Range(1, 5).Select(i => new[] { (last + i * step).ToString(Inv), "1" });
+                    return Results.Json(new { bids, asks });
+                }
+            }).RequireHost(host);
+
+            app.MapGet("/fapi/v2/account", (HttpRequest r) =>
+            {
+                var acc = Authenticate(r, out var error);
+                if (acc == null) return error;
+                lock (_lock)
+                {
+                    decimal upnl = acc.Positions.Sum(p => p.Value.Qty * (_last.GetValueOrDefault(p.Key, p.Value.Entry) - p.Value.Entry));
+                    return Results.Json(new
+                    {
+                        totalWalletBalance = acc.Balance.ToString(Inv),
+                        availableBalance = (acc.Balance + upnl).ToString(Inv),
+                        totalUnrealizedProfit = upnl.ToString(Inv),
+                        assets = new[] { new { asset = "USDT", walletBalance = acc.Balance.ToString(Inv), availableBalance = (acc.Balance + upnl).ToString(Inv), unrealizedProfit = upnl.ToString(Inv) } },
+                        positions = acc.Positions.Select(p => new { symbol = p.Key, positionAmt = p.Value.Qty.ToString(Inv), entryPrice = p.Value.Entry.ToString(Inv) }),
+                    });
+                }
+            }).RequireHost(host);
+
+            app.MapPost("/fapi/v1/listenKey", (HttpRequest r) =>
+            {
+                if (Authenticate(r, out var error) == null) return error;
+                var key = "lk-" + Guid.NewGuid().ToString("N");
+                Log($"Listen key started: {key}");
+                return Results.Json(new { listenKey = key });
+            }).RequireHost(host);
+
+            app.MapPut("/fapi/v1/listenKey", (HttpRequest r) =>
+            {
+                if (Authenticate(r, out var error) == null) return error;
+                Log($"Listen key kept alive: {r.Query["listenKey"]}");
+                return Results.Json(new { });
+            }).RequireHost(host);
+
+            app.MapPost("/fapi/v1/order", (HttpRequest r) =>
+            {
+                var acc = Authenticate(r, out var error);
+                if (acc == null) return error;
+                var o = new ExchangeOrder
+                {
+                    Symbol = r.Query["symbol"], Side = r.Query["side"], Type = r.Query["type"], ClientOrderId = r.Query["newClientOrderId"],
+                    Quantity = Dec(r, "quantity") ?? 0, Price = Dec(r, "price") ?? 0, Owner = acc,
+                };
+                lock (_lock)
+                {
+                    if (!_last.TryGetValue(o.Symbol ?? "", out var last)) return Fail(400, -1121, "Invalid symbol.");
+                    if (o.Quantity <= 0) return Fail(400, -4003, "Quantity less than or equal to zero.");
+                    if (o.Type == "LIMIT" && o.Price <= 0) return Fail(400, -4014, "Price not increased by tick size.");
+                    o.Id = ++_nextOrder;
+                    o.ClientOrderId ??= "standin-" + o.Id;
+                    _orders[o.Id] = o;
+                    Log($"Order {o.Id} {o.Type} {o.Side} {o.Quantity} {o.Symbol}" + (o.Type == "LIMIT" ? $" @{o.Price}" : ""));
+                    if (o.Type == "MARKET") Fill(o, last);
+                    else if (Reaches(o, last)) Fill(o, last);
+                    return Results.Json(OrderJson(o));
+                }
+            }).RequireHost(host);
+
+            app.MapGet("/fapi/v1/order", (HttpRequest r) => OnOrder(r, o => Results.Json(OrderJson(o)))).RequireHost(host);
+
+            app.MapPut("/fapi/v1/order", (HttpRequest r) => OnOrder(r, o =>
+            {
+                if (o.Status != "NEW") return Fail(400, -2013, "Order does not exist.");
+                o.Price = Dec(r, "price") ?? o.Price;
+                o.Quantity = Dec(r, "quantity") ?? o.Quantity;
+                Log($"Order {o.Id} modified to {o.Quantity} @{o.Price}");
+                if (Reaches(o, _last[o.Symbol])) Fill(o, _last[o.Symbol]);
+                return Results.Json(OrderJson(o));
+            })).RequireHost(host);
+
+            app.MapDelete("/fapi/v1/order", (HttpRequest r) => OnOrder(r, o =>
+            {
+                if (o.Status != "NEW") return Fail(400, -2011, "Unknown order sent.");
+                o.Status = "CANCELED";
+                Log($"Order {o.Id} canceled");
+                return Results.Json(OrderJson(o));
+            })).RequireHost(host);
+
+            // Hourly klines in Binance's own array form, from the history file.
+            app.MapGet("/fapi/v1/klines", (HttpRequest r) =>
+            {
+                string symbol = r.Query["symbol"];
+                int limit = int.TryParse(r.Query["limit"], out var l) ? l : 500;
+                var rows = _history.Where(k => k.Symbol == symbol).OrderBy(k => k.Time).ToList();
+                return Klines(rows.Skip(Math.Max(0, rows.Count - limit)), 3600_000);
+            }).RequireHost(host);
+
+            // One-minute spot klines from the replayed trades: the first trade of each minute opens it.
+            app.MapGet("/api/v3/klines", (HttpRequest r) =>
+            {
+                string symbol = r.Query["symbol"];
+                long start = long.TryParse(r.Query["startTime"], out var s) ? s : 0;
+                long end = long.TryParse(r.Query["endTime"], out var e) ? e : long.MaxValue;
+                var rows = _trades.Where(t => t.Symbol == symbol)
+                    .GroupBy(t => new DateTime(t.Time.Ticks - t.Time.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc))
+                    .Select(g => g.First() with { Time = g.Key })
+                    .Where(t => new DateTimeOffset(t.Time).ToUnixTimeMilliseconds() is var ms && ms >= start && ms <= end);
+                return Klines(rows, 60_000);
+            }).RequireHost(host);
+
+            app.Map("/ws/{stream}", (HttpContext c, string stream) => Serve(c, stream)).RequireHost(host);
+            app.Map("/spot/ws/{stream}", (HttpContext c, string stream) => Serve(c, stream)).RequireHost(host);
+        }
+
+        private IResult OnOrder(HttpRequest r, Func<ExchangeOrder, IResult> action)
+        {
+            var acc = Authenticate(r, out var error);
+            if (acc == null) return error;
+            lock (_lock)
+            {
+                if (!long.TryParse(r.Query["orderId"], out var id) || !_orders.TryGetValue(id, out var o) || o.Symbol != r.Query["symbol"] || o.Owner != acc)
+                    return Fail(400, -2013, "Order does not exist.");
+                return action(o);
+            }
+        }
+
+        private static IResult Klines(IEnumerable<ReplayTrade> rows, long span) =>
+            Results.Json(rows.Select(k =>
+            {
+                long t = new DateTimeOffset(k.Time).ToUnixTimeMilliseconds();
+                var p = k.Price.ToString(Inv);
+                return new object[] { t, p, p, p, p, "0", t + span - 1, "0", 0, "0", "0", "0" };
+            }));
+    }
+}
