@@ -1,0 +1,102 @@
+using Binance.Net.Clients;
+using fenteTo;
+using Xunit;
+
+namespace fenteTo.Tests
+{
+    public class BinanceTests
+    {
+        private static async Task<StgBase> Load(TestStore store, Dictionary<string, object> stg, string strategy = "JustTrade")
+        {
+            store.PutWorker(1, strategy, stg);
+            await Global.firestore.LoadPackerData("7", "s1");
+            Global.workGroup.Start();
+            return Global.workGroup[0];
+        }
+
+        private static async Task<decimal> Position(string symbol)
+        {
+            var info = await new BinanceRestClient().UsdFuturesApi.Account.GetAccountInfoV2Async();
+            return info.Data.Positions.Where(p => p.Symbol == symbol).Sum(p => p.Quantity);
+        }
+
+        [Theory]
+        [InlineData("BTC", null, "BTCUSDT")]
+        [InlineData("BTC", "ETH", "BTCUSDT,ETHUSDT")]
+        [InlineData("ETHBTC", null, "ETHUSDT,BTCUSDT")]
+        public async Task Login_subscribes_the_quote_symbols(string coin, string coin2, string symbols)
+        {
+            await using var standIns = await StandIns.Start();
+            using var store = new TestStore();
+            var stg = new Dictionary<string, object> { ["交易貨幣"] = coin };
+            if (coin2 != null) { stg["雙幣"] = "使用"; stg["第二貨幣"] = coin2; }
+            await Load(store, stg);
+
+            await Global.agent.DoLogin(Global.account);
+
+            Assert.True(Global.agent.IsLogin);
+            Assert.Equal(symbols, string.Join(",", Global.quoteSymbols));
+        }
+
+        [Fact]
+        public async Task A_real_trade_of_the_group_places_a_market_order_on_the_exchange()
+        {
+            await using var standIns = await StandIns.Start("2026-12-14 00:00:00,BTCUSDT,100000\n2026-12-14 00:01:00,BTCUSDT,100100");
+            using var store = new TestStore();
+            var stg = await Load(store, new Dictionary<string, object> { ["模式"] = "實單", ["固定口數"] = 2 });
+            Global.systemReady = true;
+
+            await Global.agent.DoLogin(Global.account);
+
+            Assert.True(await StandIns.WaitFor(() => stg.listTrade.Any(t => t.子策略 == 0 && !string.IsNullOrEmpty(t.OrderId))));
+            var trade = stg.listTrade.Single(t => t.子策略 == 0);
+            Assert.Equal("BUY", trade.動作);
+            Assert.Matches("^[0-9]+$", trade.OrderId);
+            Assert.Equal(0.002m, await Position("BTCUSDT"));
+        }
+
+        [Fact]
+        public async Task Split_orders_send_每次下單口數_slices_and_join_their_ids()
+        {
+            await using var standIns = await StandIns.Start();
+            using var store = new TestStore();
+            var stg = await Load(store, new Dictionary<string, object> { ["模式"] = "實單", ["固定口數"] = -5, ["下單流控"] = "分散下單", ["每次下單口數"] = 2, ["下單頻率"] = 1 });
+            Global.systemReady = true;
+
+            await Global.agent.DoLogin(Global.account);
+
+            Assert.True(await StandIns.WaitFor(() => stg.listTrade.Any(t => t.子策略 == 0 && t.OrderId.Split(',').Length == 3)));
+            Assert.Equal(-0.005m, await Position("BTCUSDT"));
+        }
+
+        [Fact]
+        public async Task Smart_limit_order_follows_the_best_bid_until_it_fills()
+        {
+            // The bid moves up with the second trade; the third trade comes down to the re-priced bid.
+            await using var standIns = await StandIns.Start("2026-12-14 00:00:00,BTCUSDT,100000\n2026-12-14 00:00:01,BTCUSDT,100000\n" +
+                "2026-12-14 00:00:02,BTCUSDT,100100\n2026-12-14 00:00:03,BTCUSDT,100050", pace: 2000);
+            using var store = new TestStore();
+            await Load(store, new Dictionary<string, object>());
+            await Global.agent.DoLogin(Global.account);
+
+            var id = await Global.agent.DoSmartLimitOrder(new ClsOrder { coin = "BTC", basecoin = "USDT", qty = 0.003m });
+
+            Assert.NotEqual("", id);
+            var order = await new BinanceRestClient().UsdFuturesApi.Trading.GetOrderAsync("BTCUSDT", long.Parse(id));
+            Assert.Equal(Binance.Net.Enums.OrderStatus.Filled, order.Data.Status);
+            Assert.Equal(100100m - 10.01m, order.Data.Price);
+            Assert.Equal(0.003m, await Position("BTCUSDT"));
+        }
+
+        [Fact]
+        public async Task Hourly_klines_come_from_the_futures_address_of_the_environment()
+        {
+            await using var standIns = await StandIns.Start(history: "2026-12-13 22:00:00,BTCUSDT,99000\n2026-12-13 23:00:00,BTCUSDT,99500\n2026-12-13 23:00:00,ETHUSDT,3000");
+
+            var klines = await ClsBrokerBinance.apiKlineChuckBinance("BTCUSDT");
+
+            Assert.Equal(new[] { 99000m, 99500m }, klines.Select(k => k.price));
+            Assert.Equal(new DateTime(2026, 12, 13, 23, 0, 0, DateTimeKind.Utc), klines[1].timestamp);
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using Google.Cloud.PubSub.V1;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using StandInServer;
+
+namespace fenteTo.Tests
+{
+    /// <summary>
+    /// The stand-in servers of stubs/server, started inside the test run on test ports, with the
+    /// trades and hourly history that a test gives. Messages published to serverQ are collected.
+    /// </summary>
+    public sealed class StandIns : IAsyncDisposable
+    {
+        public const int PubSubPort = 18085, ExchangePort = 15080;
+        public const string ApiKey = "standinApiKey0001abcdef", Secret = "standinSecret0001abcdef";
+        private readonly WebApplication _app;
+        private readonly List<string> _serverQ = new List<string>();
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "fenteTo-replay-" + Guid.NewGuid().ToString("N"));
+
+        static StandIns()
+        {
+            Environment.SetEnvironmentVariable("PUBSUB_EMULATOR_HOST", $"localhost:{PubSubPort}");
+            Environment.SetEnvironmentVariable("BINANCE_STANDIN_URL", $"http://localhost:{ExchangePort}");
+        }
+
+        private StandIns(string trades, string history, int pace)
+        {
+            Directory.CreateDirectory(_dir);
+            File.WriteAllText(Path.Combine(_dir, "trades.csv"), trades);
+            File.WriteAllText(Path.Combine(_dir, "history.csv"), history);
+            _app = StandIn.Build(new[]
+            {
+                $"--PubSub:Port={PubSubPort}", $"--PubSub:Project={Global.projectId}", $"--Exchange:Port={ExchangePort}",
+                "--Exchange:TradesFile=" + Path.Combine(_dir, "trades.csv"), "--Exchange:HistoryFile=" + Path.Combine(_dir, "history.csv"),
+                "--Exchange:StartDelay=0", $"--Exchange:Pace={pace}",
+                $"--Exchange:Accounts:0:ApiKey={ApiKey}", $"--Exchange:Accounts:0:Secret={Secret}", "--Exchange:Accounts:0:Balance=10000",
+            });
+            var broker = _app.Services.GetRequiredService<PubSubBroker>();
+            broker.Listen(TopicName.FromProjectTopic(broker.Project, "serverQ").ToString(), m => { lock (_serverQ) _serverQ.Add(m.Data.ToStringUtf8()); });
+        }
+
+        /// <summary>Trades are "time,symbol,price" lines, replayed from the first subscription on, one every pace ms.</summary>
+        public static async Task<StandIns> Start(string trades = "2026-12-14 00:00:00,BTCUSDT,100000", string history = "", int pace = 50)
+        {
+            var s = new StandIns(trades, history, pace);
+            await s._app.StartAsync();
+            return s;
+        }
+
+        public List<string> ServerQ
+        {
+            get { lock (_serverQ) return _serverQ.ToList(); }
+        }
+
+        public static async Task<bool> WaitFor(Func<bool> condition, int seconds = 15)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; await Task.Delay(50))
+                if (condition()) return true;
+            return condition();
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Global.agent.DoLogout();
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+    }
+}
