@@ -143,7 +143,7 @@ namespace Google.Cloud.Firestore
                     data = current;
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, JsonConvert.SerializeObject(data, Formatting.Indented), System.Text.Encoding.UTF8);
+                File.WriteAllText(FilePath, JsonConvert.SerializeObject(data, Formatting.Indented), new System.Text.UTF8Encoding(false));
             }
             return Task.FromResult(new WriteResult(DateTime.UtcNow));
         }

@@ -1,12 +1,320 @@
-// Stand-in for HyperLiquid.Net, which is not served here.
+// Stand-in for HyperLiquid.Net, which is not served here: the clients, models and enums that
+// ClsBrokerHype calls, doing real calls against the exchange stand-in (stubs/server), whose
+// address comes from the environment variable HYPERLIQUID_STANDIN_URL (default
+// http://localhost:5080). ApiCredentials carry the account address and its private key; each
+// exchange request is signed with HMAC-SHA256 of its body under that key.
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using CryptoExchange.Net.Authentication;
+using CryptoExchange.Net.Objects;
+using CryptoExchange.Net.Objects.Sockets;
+using HyperLiquid.Net.Enums;
+using HyperLiquid.Net.Objects.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace HyperLiquid.Net
+{
+    public class HyperLiquidEnvironment
+    {
+        private HyperLiquidEnvironment(string name) => Name = name;
+
+        public string Name { get; }
+        public string RestClientAddress
+        {
+            get
+            {
+                var url = Environment.GetEnvironmentVariable("HYPERLIQUID_STANDIN_URL");
+                return (string.IsNullOrEmpty(url) ? "http://localhost:5080" : url).TrimEnd('/');
+            }
+        }
+        internal string SocketClientAddress => "ws" + RestClientAddress.Substring(4);
+
+        public static HyperLiquidEnvironment Live { get; } = new HyperLiquidEnvironment("live");
+        public static HyperLiquidEnvironment Testnet { get; } = new HyperLiquidEnvironment("testnet");
+    }
+}
+
 namespace HyperLiquid.Net.Enums
 {
     public enum OrderSide { Buy, Sell }
+    public enum OrderType { Market, Limit }
+    public enum OrderStatus { Open, Filled, Canceled, Rejected }
 }
 
 namespace HyperLiquid.Net.Objects.Models
 {
     public class HyperLiquidTrade
     {
+        public string Symbol { get; set; }
+        public OrderSide Side { get; set; }
+        public decimal Price { get; set; }
+        public decimal Quantity { get; set; }
+        public DateTime Timestamp { get; set; }
+        public long TradeId { get; set; }
+    }
+
+    public class HyperLiquidMarginSummary
+    {
+        public decimal AccountValue { get; set; }
+        public decimal TotalMarginUsed { get; set; }
+        public decimal TotalNotionalPosition { get; set; }
+        public decimal TotalRawUsd { get; set; }
+    }
+
+    public class HyperLiquidPositionInfo
+    {
+        public string Symbol { get; set; }
+        public decimal? AverageEntryPrice { get; set; }
+        public decimal? PositionQuantity { get; set; }
+        public decimal? UnrealizedPnl { get; set; }
+    }
+
+    public class HyperLiquidPosition
+    {
+        public HyperLiquidPositionInfo Position { get; set; }
+    }
+
+    public class HyperLiquidFuturesAccount
+    {
+        public HyperLiquidPosition[] Positions { get; set; }
+        public decimal Withdrawable { get; set; }
+        public DateTime Timestamp { get; set; }
+        public HyperLiquidMarginSummary MarginSummary { get; set; }
+    }
+
+    public class HyperLiquidOrderResult
+    {
+        public long OrderId { get; set; }
+        public OrderStatus Status { get; set; }
+        public decimal? FilledQuantity { get; set; }
+        public decimal? AveragePrice { get; set; }
+    }
+}
+
+namespace HyperLiquid.Net.Clients
+{
+    public class HyperLiquidRestOptions
+    {
+        public ApiCredentials ApiCredentials { get; set; }
+        public HyperLiquidEnvironment Environment { get; set; } = HyperLiquidEnvironment.Live;
+    }
+
+    public class HyperLiquidRestClient
+    {
+        public HyperLiquidRestClient(Action<HyperLiquidRestOptions> optionsDelegate = null)
+        {
+            var options = new HyperLiquidRestOptions();
+            optionsDelegate?.Invoke(options);
+            FuturesApi = new HyperLiquidRestClientFuturesApi(new HyperLiquidHttp(options));
+        }
+
+        public HyperLiquidRestClientFuturesApi FuturesApi { get; }
+    }
+
+    /// <summary>Posts one request; what the exchange refuses comes back as an Error, never thrown.</summary>
+    internal sealed class HyperLiquidHttp
+    {
+        private static readonly HttpClient Client = new HttpClient();
+        private readonly HyperLiquidRestOptions _options;
+
+        internal HyperLiquidHttp(HyperLiquidRestOptions options) => _options = options;
+
+        internal string Address => _options.ApiCredentials?.Key;
+
+        internal async Task<WebCallResult<T>> Post<T>(string path, object body, bool signed, Func<JToken, T> parse)
+        {
+            try
+            {
+                var json = JsonConvert.SerializeObject(body);
+                var request = new HttpRequestMessage(HttpMethod.Post, (_options.Environment ?? HyperLiquidEnvironment.Live).RestClientAddress + path)
+                {
+                    Content = new StringContent(json, Encoding.UTF8, "application/json"),
+                };
+                if (signed)
+                {
+                    if (_options.ApiCredentials == null)
+                        return new WebCallResult<T>(default, new Error(null, "No credentials provided for private call."));
+                    using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_options.ApiCredentials.Secret));
+                    request.Headers.Add("X-HL-SIGNATURE", Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(json))).ToLowerInvariant());
+                }
+                using var response = await Client.SendAsync(request);
+                var token = JToken.Parse(await response.Content.ReadAsStringAsync());
+                if (!response.IsSuccessStatusCode || (string) token["status"] == "err")
+                    return new WebCallResult<T>(default, new Error((int) response.StatusCode, (string) token["response"] ?? response.ReasonPhrase));
+                return new WebCallResult<T>(parse(token), null);
+            }
+            catch (Exception ex)
+            {
+                return new WebCallResult<T>(default, new Error(null, ex.Message));
+            }
+        }
+    }
+
+    public class HyperLiquidRestClientFuturesApi
+    {
+        internal HyperLiquidRestClientFuturesApi(HyperLiquidHttp http)
+        {
+            Account = new HyperLiquidRestClientFuturesApiAccount(http);
+            Trading = new HyperLiquidRestClientFuturesApiTrading(http);
+        }
+
+        public HyperLiquidRestClientFuturesApiAccount Account { get; }
+        public HyperLiquidRestClientFuturesApiTrading Trading { get; }
+    }
+
+    public class HyperLiquidRestClientFuturesApiAccount
+    {
+        private readonly HyperLiquidHttp _http;
+        internal HyperLiquidRestClientFuturesApiAccount(HyperLiquidHttp http) => _http = http;
+
+        public Task<WebCallResult<HyperLiquidFuturesAccount>> GetAccountInfoAsync(string address = null, CancellationToken ct = default) =>
+            _http.Post("/info", new { type = "clearinghouseState", user = address ?? _http.Address }, false, t => new HyperLiquidFuturesAccount
+            {
+                Withdrawable = (decimal) t["withdrawable"],
+                Timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long) t["time"]).UtcDateTime,
+                MarginSummary = new HyperLiquidMarginSummary
+                {
+                    AccountValue = (decimal) t["marginSummary"]["accountValue"],
+                    TotalMarginUsed = (decimal) t["marginSummary"]["totalMarginUsed"],
+                    TotalNotionalPosition = (decimal) t["marginSummary"]["totalNtlPos"],
+                    TotalRawUsd = (decimal) t["marginSummary"]["totalRawUsd"],
+                },
+                Positions = t["assetPositions"].Select(p => new HyperLiquidPosition
+                {
+                    Position = new HyperLiquidPositionInfo
+                    {
+                        Symbol = (string) p["position"]["coin"],
+                        PositionQuantity = (decimal) p["position"]["szi"],
+                        AverageEntryPrice = (decimal) p["position"]["entryPx"],
+                        UnrealizedPnl = (decimal) p["position"]["unrealizedPnl"],
+                    },
+                }).ToArray(),
+            });
+    }
+
+    public class HyperLiquidRestClientFuturesApiTrading
+    {
+        private readonly HyperLiquidHttp _http;
+        internal HyperLiquidRestClientFuturesApiTrading(HyperLiquidHttp http) => _http = http;
+
+        /// <summary>For a market order, price is the reference price for the slippage limit.</summary>
+        public Task<WebCallResult<HyperLiquidOrderResult>> PlaceOrderAsync(string symbol, OrderSide side, OrderType orderType, decimal quantity, decimal price,
+            CancellationToken ct = default) =>
+            _http.Post("/exchange", new
+            {
+                user = _http.Address,
+                nonce = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                action = new { type = "order", coin = symbol, isBuy = side == OrderSide.Buy, sz = quantity, limitPx = price, orderType = orderType == OrderType.Market ? "market" : "limit" },
+            }, true, t =>
+            {
+                var status = t["response"]["data"]["statuses"][0];
+                var filled = status["filled"];
+                return filled != null
+                    ? new HyperLiquidOrderResult { OrderId = (long) filled["oid"], Status = OrderStatus.Filled, FilledQuantity = (decimal) filled["totalSz"], AveragePrice = (decimal) filled["avgPx"] }
+                    : new HyperLiquidOrderResult { OrderId = (long) status["resting"]["oid"], Status = OrderStatus.Open };
+            });
+
+        public Task<WebCallResult<object>> CancelOrderAsync(string symbol, long orderId, CancellationToken ct = default) =>
+            _http.Post<object>("/exchange", new
+            {
+                user = _http.Address,
+                nonce = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                action = new { type = "cancel", coin = symbol, oid = orderId },
+            }, true, t => null);
+    }
+
+    public class HyperLiquidSocketClient : IDisposable
+    {
+        private readonly List<(ClientWebSocket Socket, CancellationTokenSource Cancel)> _sockets = new();
+
+        public HyperLiquidSocketClient()
+        {
+            FuturesApi = new HyperLiquidSocketClientFuturesApi(this);
+        }
+
+        public HyperLiquidSocketClientFuturesApi FuturesApi { get; }
+
+        internal async Task<CallResult<UpdateSubscription>> SubscribeTrades(string symbol, Action<DataEvent<HyperLiquidTrade[]>> onMessage)
+        {
+            var socket = new ClientWebSocket();
+            var cancel = new CancellationTokenSource();
+            try
+            {
+                await socket.ConnectAsync(new Uri(HyperLiquidEnvironment.Live.SocketClientAddress + "/hl/ws/" + symbol), CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                socket.Dispose();
+                return new CallResult<UpdateSubscription>(null, new Error(null, ex.Message));
+            }
+            lock (_sockets) _sockets.Add((socket, cancel));
+            _ = Task.Run(async () =>
+            {
+                var buffer = new byte[8192];
+                var text = new StringBuilder();
+                try
+                {
+                    while (socket.State == WebSocketState.Open)
+                    {
+                        var r = await socket.ReceiveAsync(buffer, cancel.Token);
+                        if (r.MessageType == WebSocketMessageType.Close) break;
+                        text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                        if (!r.EndOfMessage) continue;
+                        var m = JObject.Parse(text.ToString());
+                        text.Clear();
+                        var trades = m["data"].Select(d => new HyperLiquidTrade
+                        {
+                            Symbol = (string) d["coin"],
+                            Side = (string) d["side"] == "B" ? OrderSide.Buy : OrderSide.Sell,
+                            Price = (decimal) d["px"],
+                            Quantity = (decimal) d["sz"],
+                            Timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long) d["time"]).UtcDateTime,
+                            TradeId = (long) d["tid"],
+                        }).ToArray();
+                        try { onMessage(new DataEvent<HyperLiquidTrade[]>(trades, symbol, DateTime.UtcNow)); } catch (Exception) { }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            });
+            return new CallResult<UpdateSubscription>(new UpdateSubscription(_sockets.Count, () => Close(socket, cancel)), null);
+        }
+
+        private async Task Close(ClientWebSocket socket, CancellationTokenSource cancel)
+        {
+            lock (_sockets) _sockets.RemoveAll(s => s.Socket == socket);
+            try
+            {
+                if (socket.State == WebSocketState.Open)
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+            }
+            catch (Exception)
+            {
+            }
+            cancel.Cancel();
+            socket.Dispose();
+        }
+
+        public async Task UnsubscribeAllAsync()
+        {
+            List<(ClientWebSocket Socket, CancellationTokenSource Cancel)> all;
+            lock (_sockets) all = _sockets.ToList();
+            foreach (var s in all)
+                await Close(s.Socket, s.Cancel);
+        }
+
+        public void Dispose() => UnsubscribeAllAsync().Wait();
+    }
+
+    public class HyperLiquidSocketClientFuturesApi
+    {
+        private readonly HyperLiquidSocketClient _client;
+        internal HyperLiquidSocketClientFuturesApi(HyperLiquidSocketClient client) => _client = client;
+
+        public Task<CallResult<UpdateSubscription>> SubscribeToTradeUpdatesAsync(string symbol, Action<DataEvent<HyperLiquidTrade[]>> onMessage, CancellationToken ct = default) =>
+            _client.SubscribeTrades(symbol, onMessage);
     }
 }

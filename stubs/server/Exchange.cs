@@ -1,7 +1,8 @@
 // Stand-in for the exchange (Binance USD-M futures and spot, as the Binance.Net stand-in calls it):
 // it replays a trades file to the trade subscribers, fills orders against the replayed prices,
 // keeps each configured account's balance and positions, and serves hourly klines from a history
-// file. Lines of the trades file whose symbol has a '-' (BTC-USD) go to the Coinbase relay.
+// file. Lines of the trades file whose symbol has a '-' (BTC-USD) go to the Coinbase relay. The
+// HyperLiquid side has accounts of its own and trades coin C at the replayed prices of C + USDT.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -37,7 +38,7 @@ namespace StandInServer
         private readonly List<ReplayTrade> _trades;
         private readonly List<ReplayTrade> _history;
         private readonly Dictionary<string, decimal> _last = new();
-        private readonly Dictionary<string, ExchangeAccount> _accounts;
+        private readonly Dictionary<string, ExchangeAccount> _accounts, _hlAccounts;
         private readonly Dictionary<long, ExchangeOrder> _orders = new();
         private readonly ConcurrentDictionary<WebSocket, (string Topic, SemaphoreSlim Gate)> _subscribers = new();
         private readonly int _startDelay, _pace;
@@ -52,6 +53,9 @@ namespace StandInServer
             _pace = int.Parse(config["Exchange:Pace"] ?? "1000", Inv);
             _accounts = config.GetSection("Exchange:Accounts").GetChildren()
                 .Select(s => new ExchangeAccount { ApiKey = s["ApiKey"], Secret = s["Secret"], Balance = decimal.Parse(s["Balance"] ?? "0", Inv) })
+                .ToDictionary(a => a.ApiKey);
+            _hlAccounts = config.GetSection("Exchange:HyperLiquidAccounts").GetChildren()
+                .Select(s => new ExchangeAccount { ApiKey = s["Address"], Secret = s["PrivateKey"], Balance = decimal.Parse(s["Balance"] ?? "0", Inv) })
                 .ToDictionary(a => a.ApiKey);
             foreach (var t in _trades.Where(t => !_last.ContainsKey(t.Symbol)))
                 _last[t.Symbol] = t.Price;
@@ -123,20 +127,20 @@ namespace StandInServer
                 foreach (var o in _orders.Values.Where(o => o.Status == "NEW" && o.Symbol == t.Symbol && Reaches(o, t.Price)).ToList())
                     Fill(o, o.Price);
             }
-            long ms = new DateTimeOffset(t.Time).ToUnixTimeMilliseconds();
-            string msg, topic;
+            long ms = new DateTimeOffset(t.Time).ToUnixTimeMilliseconds(), id = Interlocked.Increment(ref _nextTrade);
+            var messages = new Dictionary<string, string>();
             if (t.Symbol.Contains('-'))
-            {
-                topic = "coinbase";
-                msg = JsonConvert.SerializeObject(new { type = "ticker", product_id = t.Symbol, price = t.Price.ToString(Inv), time = t.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", Inv) });
-            }
+                messages["coinbase"] = JsonConvert.SerializeObject(new { type = "ticker", product_id = t.Symbol, price = t.Price.ToString(Inv), time = t.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", Inv) });
             else
+                messages[t.Symbol.ToLowerInvariant() + "@aggTrade"] = JsonConvert.SerializeObject(new { e = "aggTrade", E = ms, s = t.Symbol, a = id, p = t.Price.ToString(Inv), q = "1", T = ms, m = false });
+            if (t.Symbol.EndsWith("USDT"))
             {
-                topic = t.Symbol.ToLowerInvariant() + "@aggTrade";
-                msg = JsonConvert.SerializeObject(new { e = "aggTrade", E = ms, s = t.Symbol, a = Interlocked.Increment(ref _nextTrade), p = t.Price.ToString(Inv), q = "1", T = ms, m = false });
+                var coin = t.Symbol.Substring(0, t.Symbol.Length - 4);
+                messages["hl:" + coin] = JsonConvert.SerializeObject(new { channel = "trades", data = new[] { new { coin, side = "B", px = t.Price.ToString(Inv), sz = "1", time = ms, tid = id } } });
             }
-            foreach (var (ws, sub) in _subscribers.Where(kv => kv.Value.Topic == topic).Select(kv => (kv.Key, kv.Value)))
+            foreach (var (ws, sub) in _subscribers.Where(kv => messages.ContainsKey(kv.Value.Topic)).Select(kv => (kv.Key, kv.Value)))
             {
+                var msg = messages[sub.Topic];
                 await sub.Gate.WaitAsync();
                 try
                 {
@@ -326,8 +330,82 @@ namespace StandInServer
                 return Klines(rows, 60_000);
             }).RequireHost(host);
 
+            MapHyperLiquid(app, host);
             app.Map("/ws/{stream}", (HttpContext c, string stream) => Serve(c, stream)).RequireHost(host);
             app.Map("/spot/ws/{stream}", (HttpContext c, string stream) => Serve(c, stream)).RequireHost(host);
+        }
+
+        // ---------------- HyperLiquid side ----------------
+
+        private static IResult HlFail(string msg) => Results.Json(new { status = "err", response = msg });
+
+        private void MapHyperLiquid(IEndpointRouteBuilder app, string host)
+        {
+            app.Map("/hl/ws/{coin}", (HttpContext c, string coin) => Serve(c, "hl:" + coin)).RequireHost(host);
+
+            app.MapPost("/info", async (HttpRequest r) =>
+            {
+                var body = Newtonsoft.Json.Linq.JObject.Parse(await new StreamReader(r.Body).ReadToEndAsync());
+                if ((string) body["type"] != "clearinghouseState") return HlFail("Unsupported info type.");
+                if (!_hlAccounts.TryGetValue((string) body["user"] ?? "", out var acc))
+                    return Results.Json(new { status = "err", response = "User or API Wallet does not exist." }, statusCode: 422);
+                lock (_lock)
+                {
+                    var positions = acc.Positions.Where(p => p.Value.Qty != 0).Select(p => new
+                    {
+                        type = "oneWay",
+                        position = new
+                        {
+                            coin = p.Key.Substring(0, p.Key.Length - 4), szi = p.Value.Qty.ToString(Inv), entryPx = p.Value.Entry.ToString(Inv),
+                            unrealizedPnl = (p.Value.Qty * (_last[p.Key] - p.Value.Entry)).ToString(Inv),
+                        },
+                    }).ToList();
+                    decimal upnl = acc.Positions.Sum(p => p.Value.Qty * (_last[p.Key] - p.Value.Entry));
+                    decimal notional = acc.Positions.Sum(p => Math.Abs(p.Value.Qty) * _last[p.Key]);
+                    var summary = new { accountValue = (acc.Balance + upnl).ToString(Inv), totalMarginUsed = "0", totalNtlPos = notional.ToString(Inv), totalRawUsd = acc.Balance.ToString(Inv) };
+                    return Results.Json(new { marginSummary = summary, withdrawable = (acc.Balance + upnl).ToString(Inv), assetPositions = positions, time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
+                }
+            }).RequireHost(host);
+
+            // Orders and cancels, signed with HMAC-SHA256 of the body under the account's private key.
+            app.MapPost("/exchange", async (HttpRequest r) =>
+            {
+                var raw = await new StreamReader(r.Body).ReadToEndAsync();
+                var body = Newtonsoft.Json.Linq.JObject.Parse(raw);
+                if (!_hlAccounts.TryGetValue((string) body["user"] ?? "", out var acc))
+                    return Results.Json(new { status = "err", response = "User or API Wallet does not exist." }, statusCode: 422);
+                using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(acc.Secret ?? ""));
+                if (Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(raw))).ToLowerInvariant() != r.Headers["X-HL-SIGNATURE"].ToString())
+                    return Results.Json(new { status = "err", response = "Invalid signature." }, statusCode: 401);
+                var action = body["action"];
+                var symbol = (string) action["coin"] + "USDT";
+                lock (_lock)
+                {
+                    if (!_last.TryGetValue(symbol, out var last)) return HlFail("Unknown asset " + (string) action["coin"]);
+                    if ((string) action["type"] == "cancel")
+                    {
+                        if (!_orders.TryGetValue((long) action["oid"], out var c) || c.Owner != acc || c.Status != "NEW")
+                            return HlFail("Order was never placed, already canceled, or filled.");
+                        c.Status = "CANCELED";
+                        Log($"HyperLiquid order {c.Id} canceled");
+                        return Results.Json(new { status = "ok", response = new { type = "cancel", data = new { statuses = new[] { "success" } } } });
+                    }
+                    var o = new ExchangeOrder
+                    {
+                        Symbol = symbol, Side = (bool) action["isBuy"] ? "BUY" : "SELL", Type = (string) action["orderType"] == "market" ? "MARKET" : "LIMIT",
+                        Quantity = (decimal) action["sz"], Price = (decimal) action["limitPx"], Owner = acc,
+                    };
+                    if (o.Quantity <= 0) return HlFail("Order has zero size.");
+                    o.Id = ++_nextOrder;
+                    _orders[o.Id] = o;
+                    Log($"HyperLiquid order {o.Id} {o.Type} {o.Side} {o.Quantity} {action["coin"]}");
+                    if (o.Type == "MARKET" || Reaches(o, last)) Fill(o, last);
+                    object status = o.Status == "FILLED"
+                        ? new { filled = new { oid = o.Id, totalSz = o.Filled.ToString(Inv), avgPx = o.AvgPrice.ToString(Inv) } }
+                        : new { resting = new { oid = o.Id } };
+                    return Results.Json(new { status = "ok", response = new { type = "order", data = new { statuses = new[] { status } } } });
+                }
+            }).RequireHost(host);
         }
 
         private IResult OnOrder(HttpRequest r, Func<ExchangeOrder, IResult> action)

@@ -21,28 +21,33 @@ namespace fenteTo.Tests
         {
             Environment.SetEnvironmentVariable("PUBSUB_EMULATOR_HOST", $"localhost:{PubSubPort}");
             Environment.SetEnvironmentVariable("BINANCE_STANDIN_URL", $"http://localhost:{ExchangePort}");
+            Environment.SetEnvironmentVariable("HYPERLIQUID_STANDIN_URL", $"http://localhost:{ExchangePort}");
         }
 
-        private StandIns(string trades, string history, int pace)
+        private StandIns(string trades, string history, int pace, int coinbasePort)
         {
             Directory.CreateDirectory(_dir);
             File.WriteAllText(Path.Combine(_dir, "trades.csv"), trades);
             File.WriteAllText(Path.Combine(_dir, "history.csv"), history);
             _app = StandIn.Build(new[]
             {
-                $"--PubSub:Port={PubSubPort}", $"--PubSub:Project={Global.projectId}", $"--Exchange:Port={ExchangePort}",
+                $"--PubSub:Port={PubSubPort}", $"--PubSub:Project={Global.projectId}", $"--Exchange:Port={ExchangePort}", $"--Coinbase:Port={coinbasePort}",
                 "--Exchange:TradesFile=" + Path.Combine(_dir, "trades.csv"), "--Exchange:HistoryFile=" + Path.Combine(_dir, "history.csv"),
                 "--Exchange:StartDelay=0", $"--Exchange:Pace={pace}",
                 $"--Exchange:Accounts:0:ApiKey={ApiKey}", $"--Exchange:Accounts:0:Secret={Secret}", "--Exchange:Accounts:0:Balance=10000",
+                $"--Exchange:HyperLiquidAccounts:0:Address={ApiKey}", $"--Exchange:HyperLiquidAccounts:0:PrivateKey={Secret}", "--Exchange:HyperLiquidAccounts:0:Balance=10000",
             });
             var broker = _app.Services.GetRequiredService<PubSubBroker>();
             broker.Listen(TopicName.FromProjectTopic(broker.Project, "serverQ").ToString(), m => { lock (_serverQ) _serverQ.Add(m.Data.ToStringUtf8()); });
         }
 
-        /// <summary>Trades are "time,symbol,price" lines, replayed from the first subscription on, one every pace ms.</summary>
-        public static async Task<StandIns> Start(string trades = "2026-12-14 00:00:00,BTCUSDT,100000", string history = "", int pace = 50)
+        /// <summary>
+        /// Trades are "time,symbol,price" lines, replayed from the first subscription on, one every pace ms.
+        /// The Coinbase relay listens on a test port unless a test needs the program's own 6789.
+        /// </summary>
+        public static async Task<StandIns> Start(string trades = "2026-12-14 00:00:00,BTCUSDT,100000", string history = "", int pace = 50, int coinbasePort = 16789)
         {
-            var s = new StandIns(trades, history, pace);
+            var s = new StandIns(trades, history, pace, coinbasePort);
             await s._app.StartAsync();
             return s;
         }
