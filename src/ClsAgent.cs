@@ -71,12 +71,13 @@ namespace fenteTo
             if (_localTimer == null)
             {
                 Global.AddInfo("Start watching timer.");
-                _localTimer = new object();
+                var marker = new object();
+                _localTimer = marker;
                 try
                 {
                     // StopTimer ends the loop only at the next 5 second wake-up, so one more tick
-                    // can run after logout.
-                    while (_localTimer != null)
+                    // can run after logout; a loop whose marker was replaced by a later start ends too.
+                    while (_localTimer == marker)
                     {
                         await Task.Delay(5000);
                         await DoTimerTick();

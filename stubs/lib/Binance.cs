@@ -2,7 +2,6 @@
 // calls, doing real REST and WebSocket calls against the exchange stand-in (stubs/server). Its
 // address comes from the environment variable BINANCE_STANDIN_URL (default http://localhost:5080),
 // which BinanceEnvironment.Live and .Testnet both carry.
-using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using Binance.Net.Enums;
@@ -13,6 +12,7 @@ using Binance.Net.Objects.Models.Spot.Socket;
 using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Objects;
 using CryptoExchange.Net.Objects.Sockets;
+using CryptoExchange.Net.Sockets;
 using Newtonsoft.Json.Linq;
 
 namespace Binance.Net
@@ -371,8 +371,7 @@ namespace Binance.Net.Clients
     public class BinanceSocketClient : IDisposable
     {
         private static BinanceSocketOptions _defaults = new BinanceSocketOptions();
-        private readonly List<Stream> _streams = new List<Stream>();
-        private int _nextId;
+        private readonly SocketSubscriptions _subscriptions = new SocketSubscriptions();
 
         public static void SetDefaultOptions(Action<BinanceSocketOptions> configure)
         {
@@ -390,77 +389,10 @@ namespace Binance.Net.Clients
         public BinanceSocketClientUsdFuturesApi UsdFuturesApi { get; }
         public BinanceSocketClientSpotApi SpotApi { get; }
 
-        /// <summary>One WebSocket a subscription; each message goes to the handler on the receive loop.</summary>
-        internal async Task<CallResult<UpdateSubscription>> Subscribe(string path, Action<JObject> onMessage)
-        {
-            var stream = new Stream { Socket = new ClientWebSocket() };
-            try
-            {
-                var env = _defaults.Environment ?? BinanceEnvironment.Live;
-                await stream.Socket.ConnectAsync(new Uri(env.SocketAddress + path), CancellationToken.None);
-            }
-            catch (Exception ex)
-            {
-                stream.Socket.Dispose();
-                return new CallResult<UpdateSubscription>(null, new Error(null, ex.Message));
-            }
-            lock (_streams) _streams.Add(stream);
-            stream.Loop = Task.Run(() => Receive(stream, onMessage));
-            return new CallResult<UpdateSubscription>(new UpdateSubscription(Interlocked.Increment(ref _nextId), () => Close(stream)), null);
-        }
+        internal Task<CallResult<UpdateSubscription>> Subscribe(string path, Action<JObject> onMessage) =>
+            _subscriptions.Subscribe((_defaults.Environment ?? BinanceEnvironment.Live).SocketAddress + path, onMessage);
 
-        private static async Task Receive(Stream stream, Action<JObject> onMessage)
-        {
-            var buffer = new byte[8192];
-            var text = new StringBuilder();
-            try
-            {
-                while (stream.Socket.State == WebSocketState.Open)
-                {
-                    var r = await stream.Socket.ReceiveAsync(buffer, stream.Cancel.Token);
-                    if (r.MessageType == WebSocketMessageType.Close) break;
-                    text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
-                    if (!r.EndOfMessage) continue;
-                    var json = text.ToString();
-                    text.Clear();
-                    try
-                    {
-                        onMessage(JObject.Parse(json));
-                    }
-                    catch (Exception)
-                    {
-                        // A failing handler does not end the subscription.
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                // Closed or cancelled.
-            }
-        }
-
-        private async Task Close(Stream stream)
-        {
-            lock (_streams) _streams.Remove(stream);
-            try
-            {
-                if (stream.Socket.State == WebSocketState.Open)
-                    await stream.Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-            }
-            catch (Exception)
-            {
-            }
-            stream.Cancel.Cancel();
-            stream.Socket.Dispose();
-        }
-
-        public async Task UnsubscribeAllAsync()
-        {
-            List<Stream> all;
-            lock (_streams) all = _streams.ToList();
-            foreach (var s in all)
-                await Close(s);
-        }
+        public Task UnsubscribeAllAsync() => _subscriptions.UnsubscribeAllAsync();
 
         public void Dispose()
         {
@@ -481,13 +413,6 @@ namespace Binance.Net.Clients
                 };
                 onMessage(new DataEvent<BinanceStreamAggregatedTrade>(trade, trade.Symbol, DateTime.UtcNow));
             });
-
-        private sealed class Stream
-        {
-            public ClientWebSocket Socket;
-            public Task Loop;
-            public readonly CancellationTokenSource Cancel = new CancellationTokenSource();
-        }
     }
 
     public class BinanceSocketClientUsdFuturesApi

@@ -1,5 +1,11 @@
 // Stand-in for CryptoExchange.Net, which is not served here: the result, credential and
-// socket-event types that src/ and the Binance.Net stand-in use.
+// socket-event types that src/ and the Binance.Net and HyperLiquid.Net stand-ins use, and the
+// WebSocket subscriptions that both stand-ins' socket clients share.
+using System.Net.WebSockets;
+using System.Text;
+using CryptoExchange.Net.Objects;
+using CryptoExchange.Net.Objects.Sockets;
+using Newtonsoft.Json.Linq;
 namespace CryptoExchange.Net.Authentication
 {
     public class ApiCredentials
@@ -78,5 +84,86 @@ namespace CryptoExchange.Net.Objects.Sockets
 
         public int Id { get; }
         public Task CloseAsync() => _close();
+    }
+}
+
+namespace CryptoExchange.Net.Sockets
+{
+    /// <summary>The subscriptions of one socket client: a WebSocket each, whose JSON messages go to the handler on a receive loop.</summary>
+    internal sealed class SocketSubscriptions
+    {
+        private readonly List<(ClientWebSocket Socket, CancellationTokenSource Cancel)> _sockets = new();
+        private int _nextId;
+
+        internal async Task<CallResult<UpdateSubscription>> Subscribe(string url, Action<JObject> onMessage)
+        {
+            var socket = new ClientWebSocket();
+            var cancel = new CancellationTokenSource();
+            try
+            {
+                await socket.ConnectAsync(new Uri(url), CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                socket.Dispose();
+                return new CallResult<UpdateSubscription>(null, new Error(null, ex.Message));
+            }
+            lock (_sockets) _sockets.Add((socket, cancel));
+            _ = Task.Run(() => Receive(socket, cancel.Token, onMessage));
+            return new CallResult<UpdateSubscription>(new UpdateSubscription(Interlocked.Increment(ref _nextId), () => Close(socket, cancel)), null);
+        }
+
+        private static async Task Receive(ClientWebSocket socket, CancellationToken cancel, Action<JObject> onMessage)
+        {
+            var buffer = new byte[8192];
+            var text = new StringBuilder();
+            try
+            {
+                while (socket.State == WebSocketState.Open)
+                {
+                    var r = await socket.ReceiveAsync(buffer, cancel);
+                    if (r.MessageType == WebSocketMessageType.Close) break;
+                    text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                    if (!r.EndOfMessage) continue;
+                    var json = text.ToString();
+                    text.Clear();
+                    try
+                    {
+                        onMessage(JObject.Parse(json));
+                    }
+                    catch (Exception)
+                    {
+                        // A failing handler does not end the subscription.
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Closed or cancelled.
+            }
+        }
+
+        private async Task Close(ClientWebSocket socket, CancellationTokenSource cancel)
+        {
+            lock (_sockets) _sockets.RemoveAll(s => s.Socket == socket);
+            try
+            {
+                if (socket.State == WebSocketState.Open)
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+            }
+            catch (Exception)
+            {
+            }
+            cancel.Cancel();
+            socket.Dispose();
+        }
+
+        internal async Task UnsubscribeAllAsync()
+        {
+            List<(ClientWebSocket Socket, CancellationTokenSource Cancel)> all;
+            lock (_sockets) all = _sockets.ToList();
+            foreach (var s in all)
+                await Close(s.Socket, s.Cancel);
+        }
     }
 }

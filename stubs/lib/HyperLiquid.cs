@@ -3,12 +3,12 @@
 // address comes from the environment variable HYPERLIQUID_STANDIN_URL (default
 // http://localhost:5080). ApiCredentials carry the account address and its private key; each
 // exchange request is signed with HMAC-SHA256 of its body under that key.
-using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Objects;
 using CryptoExchange.Net.Objects.Sockets;
+using CryptoExchange.Net.Sockets;
 using HyperLiquid.Net.Enums;
 using HyperLiquid.Net.Objects.Models;
 using Newtonsoft.Json;
@@ -227,7 +227,7 @@ namespace HyperLiquid.Net.Clients
 
     public class HyperLiquidSocketClient : IDisposable
     {
-        private readonly List<(ClientWebSocket Socket, CancellationTokenSource Cancel)> _sockets = new();
+        private readonly SocketSubscriptions _subscriptions = new SocketSubscriptions();
 
         public HyperLiquidSocketClient()
         {
@@ -236,75 +236,22 @@ namespace HyperLiquid.Net.Clients
 
         public HyperLiquidSocketClientFuturesApi FuturesApi { get; }
 
-        internal async Task<CallResult<UpdateSubscription>> SubscribeTrades(string symbol, Action<DataEvent<HyperLiquidTrade[]>> onMessage)
-        {
-            var socket = new ClientWebSocket();
-            var cancel = new CancellationTokenSource();
-            try
+        internal Task<CallResult<UpdateSubscription>> SubscribeTrades(string symbol, Action<DataEvent<HyperLiquidTrade[]>> onMessage) =>
+            _subscriptions.Subscribe(HyperLiquidEnvironment.Live.SocketClientAddress + "/hl/ws/" + symbol, m =>
             {
-                await socket.ConnectAsync(new Uri(HyperLiquidEnvironment.Live.SocketClientAddress + "/hl/ws/" + symbol), CancellationToken.None);
-            }
-            catch (Exception ex)
-            {
-                socket.Dispose();
-                return new CallResult<UpdateSubscription>(null, new Error(null, ex.Message));
-            }
-            lock (_sockets) _sockets.Add((socket, cancel));
-            _ = Task.Run(async () =>
-            {
-                var buffer = new byte[8192];
-                var text = new StringBuilder();
-                try
+                var trades = m["data"].Select(d => new HyperLiquidTrade
                 {
-                    while (socket.State == WebSocketState.Open)
-                    {
-                        var r = await socket.ReceiveAsync(buffer, cancel.Token);
-                        if (r.MessageType == WebSocketMessageType.Close) break;
-                        text.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
-                        if (!r.EndOfMessage) continue;
-                        var m = JObject.Parse(text.ToString());
-                        text.Clear();
-                        var trades = m["data"].Select(d => new HyperLiquidTrade
-                        {
-                            Symbol = (string) d["coin"],
-                            Side = (string) d["side"] == "B" ? OrderSide.Buy : OrderSide.Sell,
-                            Price = (decimal) d["px"],
-                            Quantity = (decimal) d["sz"],
-                            Timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long) d["time"]).UtcDateTime,
-                            TradeId = (long) d["tid"],
-                        }).ToArray();
-                        try { onMessage(new DataEvent<HyperLiquidTrade[]>(trades, symbol, DateTime.UtcNow)); } catch (Exception) { }
-                    }
-                }
-                catch (Exception)
-                {
-                }
+                    Symbol = (string) d["coin"],
+                    Side = (string) d["side"] == "B" ? OrderSide.Buy : OrderSide.Sell,
+                    Price = (decimal) d["px"],
+                    Quantity = (decimal) d["sz"],
+                    Timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long) d["time"]).UtcDateTime,
+                    TradeId = (long) d["tid"],
+                }).ToArray();
+                onMessage(new DataEvent<HyperLiquidTrade[]>(trades, symbol, DateTime.UtcNow));
             });
-            return new CallResult<UpdateSubscription>(new UpdateSubscription(_sockets.Count, () => Close(socket, cancel)), null);
-        }
 
-        private async Task Close(ClientWebSocket socket, CancellationTokenSource cancel)
-        {
-            lock (_sockets) _sockets.RemoveAll(s => s.Socket == socket);
-            try
-            {
-                if (socket.State == WebSocketState.Open)
-                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-            }
-            catch (Exception)
-            {
-            }
-            cancel.Cancel();
-            socket.Dispose();
-        }
-
-        public async Task UnsubscribeAllAsync()
-        {
-            List<(ClientWebSocket Socket, CancellationTokenSource Cancel)> all;
-            lock (_sockets) all = _sockets.ToList();
-            foreach (var s in all)
-                await Close(s.Socket, s.Cancel);
-        }
+        public Task UnsubscribeAllAsync() => _subscriptions.UnsubscribeAllAsync();
 
         public void Dispose() => UnsubscribeAllAsync().Wait();
     }
