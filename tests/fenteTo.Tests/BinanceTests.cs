@@ -1,3 +1,4 @@
+using System.Reflection;
 using Binance.Net.Clients;
 using fenteTo;
 using Xunit;
@@ -97,6 +98,29 @@ namespace fenteTo.Tests
 
             Assert.Equal(new[] { 99000m, 99500m }, klines.Select(k => k.price));
             Assert.Equal(new DateTime(2026, 12, 13, 23, 0, 0, DateTimeKind.Utc), klines[1].timestamp);
+        }
+
+        [Fact]
+        public async Task A_watchdog_timer_started_again_after_a_stop_ticks_alone()
+        {
+            using var store = new TestStore();
+            var broker = new ClsBroker(Global.agent, Global.account);
+            typeof(ClsAgent).GetField("_broker", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Global.agent, broker);
+            try
+            {
+                _ = Task.Run(() => Global.agent.StartTimer());
+                await Task.Delay(1000);
+                Global.agent.StopTimer();
+                _ = Task.Run(() => Global.agent.StartTimer());
+                await Task.Delay(11500);
+
+                // The stopped loop still ticks once (at 5 s); the new one at 6 s and 11 s.
+                Assert.Equal(3, broker.timeoutCount);
+            }
+            finally
+            {
+                await Global.agent.DoLogout();
+            }
         }
     }
 }
