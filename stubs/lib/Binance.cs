@@ -2,8 +2,6 @@
 // calls, doing real REST and WebSocket calls against the exchange stand-in (stubs/server). Its
 // address comes from the environment variable BINANCE_STANDIN_URL (default http://localhost:5080),
 // which BinanceEnvironment.Live and .Testnet both carry.
-using System.Security.Cryptography;
-using System.Text;
 using Binance.Net.Enums;
 using Binance.Net.Objects.Models;
 using Binance.Net.Objects.Models.Futures;
@@ -22,14 +20,7 @@ namespace Binance.Net
         private BinanceEnvironment(string name) => Name = name;
 
         public string Name { get; }
-        public string UsdFuturesRestAddress
-        {
-            get
-            {
-                var url = Environment.GetEnvironmentVariable("BINANCE_STANDIN_URL");
-                return (string.IsNullOrEmpty(url) ? "http://localhost:5080" : url).TrimEnd('/');
-            }
-        }
+        public string UsdFuturesRestAddress => StandInAddress.From("BINANCE_STANDIN_URL");
         internal string SocketAddress => "ws" + UsdFuturesRestAddress.Substring(4);
 
         public static BinanceEnvironment Live { get; } = new BinanceEnvironment("live");
@@ -193,9 +184,7 @@ namespace Binance.Net.Clients
                     if (_credentials == null)
                         return new WebCallResult<T>(default, new Error(-2014, "No credentials provided for private call."));
                     parts.Add("timestamp=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-                    using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_credentials.Secret));
-                    var signature = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(string.Join("&", parts)))).ToLowerInvariant();
-                    parts.Add("signature=" + signature);
+                    parts.Add("signature=" + _credentials.Sign(string.Join("&", parts)));
                     request.Headers.Add("X-MBX-APIKEY", _credentials.Key);
                 }
                 if (parts.Count > 0)

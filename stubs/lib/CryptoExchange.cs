@@ -18,6 +18,23 @@ namespace CryptoExchange.Net.Authentication
 
         public string Key { get; }
         public string Secret { get; }
+
+        /// <summary>Lower-case hex HMAC-SHA256 of the payload under the secret, as the exchange stand-in checks it.</summary>
+        internal string Sign(string payload)
+        {
+            using var hmac = new System.Security.Cryptography.HMACSHA256(Encoding.UTF8.GetBytes(Secret));
+            return Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload))).ToLowerInvariant();
+        }
+    }
+
+    /// <summary>The exchange stand-in's address from an environment variable, by default this machine's port 5080.</summary>
+    internal static class StandInAddress
+    {
+        internal static string From(string variable)
+        {
+            var url = Environment.GetEnvironmentVariable(variable);
+            return (string.IsNullOrEmpty(url) ? "http://localhost:5080" : url).TrimEnd('/');
+        }
     }
 }
 

@@ -3,7 +3,6 @@
 // address comes from the environment variable HYPERLIQUID_STANDIN_URL (default
 // http://localhost:5080). ApiCredentials carry the account address and its private key; each
 // exchange request is signed with HMAC-SHA256 of its body under that key.
-using System.Security.Cryptography;
 using System.Text;
 using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Objects;
@@ -21,14 +20,7 @@ namespace HyperLiquid.Net
         private HyperLiquidEnvironment(string name) => Name = name;
 
         public string Name { get; }
-        public string RestClientAddress
-        {
-            get
-            {
-                var url = Environment.GetEnvironmentVariable("HYPERLIQUID_STANDIN_URL");
-                return (string.IsNullOrEmpty(url) ? "http://localhost:5080" : url).TrimEnd('/');
-            }
-        }
+        public string RestClientAddress => StandInAddress.From("HYPERLIQUID_STANDIN_URL");
         internal string SocketClientAddress => "ws" + RestClientAddress.Substring(4);
 
         public static HyperLiquidEnvironment Live { get; } = new HyperLiquidEnvironment("live");
@@ -136,8 +128,7 @@ namespace HyperLiquid.Net.Clients
                 {
                     if (_options.ApiCredentials == null)
                         return new WebCallResult<T>(default, new Error(null, "No credentials provided for private call."));
-                    using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_options.ApiCredentials.Secret));
-                    request.Headers.Add("X-HL-SIGNATURE", Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(json))).ToLowerInvariant());
+                    request.Headers.Add("X-HL-SIGNATURE", _options.ApiCredentials.Sign(json));
                 }
                 using var response = await Client.SendAsync(request);
                 var token = JToken.Parse(await response.Content.ReadAsStringAsync());

@@ -201,13 +201,18 @@ namespace StandInServer
             }
             var query = request.QueryString.Value ?? "";
             int at = query.IndexOf("&signature=", StringComparison.Ordinal);
-            using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(acc.Secret ?? ""));
-            if (at < 0 || Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(query.Substring(1, at - 1)))).ToLowerInvariant() != query.Substring(at + 11))
+            if (at < 0 || Sign(acc.Secret, query.Substring(1, at - 1)) != query.Substring(at + 11))
             {
                 error = Fail(400, -1022, "Signature for this request is not valid.");
                 return null;
             }
             return acc;
+        }
+
+        private static string Sign(string secret, string payload)
+        {
+            using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret ?? ""));
+            return Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload))).ToLowerInvariant();
         }
 
         private static decimal? Dec(HttpRequest r, string name) =>
@@ -374,8 +379,7 @@ namespace StandInServer
                 var body = Newtonsoft.Json.Linq.JObject.Parse(raw);
                 if (!_hlAccounts.TryGetValue((string) body["user"] ?? "", out var acc))
                     return Results.Json(new { status = "err", response = "User or API Wallet does not exist." }, statusCode: 422);
-                using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(acc.Secret ?? ""));
-                if (Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(raw))).ToLowerInvariant() != r.Headers["X-HL-SIGNATURE"].ToString())
+                if (Sign(acc.Secret, raw) != r.Headers["X-HL-SIGNATURE"].ToString())
                     return Results.Json(new { status = "err", response = "Invalid signature." }, statusCode: 401);
                 var action = body["action"];
                 var symbol = (string) action["coin"] + "USDT";
