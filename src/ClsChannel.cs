@@ -22,6 +22,12 @@ namespace fenteTo
 
             Global.AddInfo($"Wait to listen channel " + subid);
 
+			if (!Global.KEEP_CHANNEL)
+			{
+				Global.subscriptionId = subid;
+				await RemoveSubscription();
+			}
+
             try
 			{
 				var subscriberService = await new SubscriberServiceApiClientBuilder { EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();

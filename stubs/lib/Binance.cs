@@ -17,14 +17,13 @@ namespace Binance.Net
 {
     public class BinanceEnvironment
     {
-        private BinanceEnvironment(string name) => Name = name;
+        private BinanceEnvironment() { }
 
-        public string Name { get; }
         public string UsdFuturesRestAddress => StandInAddress.From("BINANCE_STANDIN_URL");
         internal string SocketAddress => "ws" + UsdFuturesRestAddress.Substring(4);
 
-        public static BinanceEnvironment Live { get; } = new BinanceEnvironment("live");
-        public static BinanceEnvironment Testnet { get; } = new BinanceEnvironment("testnet");
+        public static BinanceEnvironment Live { get; } = new BinanceEnvironment();
+        public static BinanceEnvironment Testnet { get; } = new BinanceEnvironment();
     }
 }
 
@@ -32,9 +31,9 @@ namespace Binance.Net.Enums
 {
     public enum OrderSide { Buy, Sell }
     public enum FuturesOrderType { Limit, Market }
-    public enum TimeInForce { GoodTillCanceled, ImmediateOrCancel, FillOrKill }
-    public enum PositionSide { Both, Long, Short }
-    public enum OrderStatus { New, PartiallyFilled, Filled, Canceled, Rejected, Expired }
+    public enum TimeInForce { GoodTillCanceled }
+    public enum PositionSide { }
+    public enum OrderStatus { New, Filled, Canceled }
     public enum KlineInterval { OneMinute = 60 }
 }
 
@@ -42,14 +41,11 @@ namespace Binance.Net.Objects.Models
 {
     public class BinanceStreamEvent
     {
-        public string Event { get; set; }
-        public DateTime EventTime { get; set; }
     }
 
     public class BinanceOrderBookEntry
     {
         public decimal Price { get; set; }
-        public decimal Quantity { get; set; }
     }
 }
 
@@ -66,10 +62,8 @@ namespace Binance.Net.Objects.Models.Spot.Socket
 {
     public class BinanceStreamAggregatedTrade
     {
-        public long Id { get; set; }
         public string Symbol { get; set; }
         public decimal Price { get; set; }
-        public decimal Quantity { get; set; }
         public DateTime TradeTime { get; set; }
     }
 }
@@ -78,7 +72,6 @@ namespace Binance.Net.Objects.Models.Futures
 {
     public class BinanceFuturesOrderBook
     {
-        public string Symbol { get; set; }
         public List<BinanceOrderBookEntry> Bids { get; set; }
         public List<BinanceOrderBookEntry> Asks { get; set; }
     }
@@ -95,7 +88,6 @@ namespace Binance.Net.Objects.Models.Futures
     {
         public string Symbol { get; set; }
         public decimal Quantity { get; set; }
-        public decimal EntryPrice { get; set; }
     }
 
     public class BinanceFuturesAccountInfo
@@ -111,14 +103,7 @@ namespace Binance.Net.Objects.Models.Futures
     {
         public long Id { get; set; }
         public string ClientOrderId { get; set; }
-        public string Symbol { get; set; }
-        public OrderSide Side { get; set; }
-        public FuturesOrderType Type { get; set; }
         public OrderStatus Status { get; set; }
-        public decimal Price { get; set; }
-        public decimal Quantity { get; set; }
-        public decimal QuantityFilled { get; set; }
-        public decimal AveragePrice { get; set; }
     }
 }
 
@@ -133,7 +118,6 @@ namespace Binance.Net.Clients
     public class BinanceSocketOptions
     {
         public ApiCredentials ApiCredentials { get; set; }
-        public BinanceEnvironment Environment { get; set; } = BinanceEnvironment.Live;
     }
 
     public class BinanceRestClient
@@ -208,23 +192,13 @@ namespace Binance.Net.Clients
         {
             Id = (long) t["orderId"],
             ClientOrderId = (string) t["clientOrderId"],
-            Symbol = (string) t["symbol"],
-            Side = (string) t["side"] == "BUY" ? OrderSide.Buy : OrderSide.Sell,
-            Type = (string) t["type"] == "LIMIT" ? FuturesOrderType.Limit : FuturesOrderType.Market,
             Status = ParseStatus((string) t["status"]),
-            Price = (decimal) t["price"],
-            Quantity = (decimal) t["origQty"],
-            QuantityFilled = (decimal) t["executedQty"],
-            AveragePrice = (decimal) t["avgPrice"],
         };
 
         private static OrderStatus ParseStatus(string s) => s switch
         {
             "FILLED" => OrderStatus.Filled,
-            "PARTIALLY_FILLED" => OrderStatus.PartiallyFilled,
             "CANCELED" => OrderStatus.Canceled,
-            "REJECTED" => OrderStatus.Rejected,
-            "EXPIRED" => OrderStatus.Expired,
             _ => OrderStatus.New,
         };
 
@@ -256,12 +230,11 @@ namespace Binance.Net.Clients
         public Task<WebCallResult<BinanceFuturesOrderBook>> GetOrderBookAsync(string symbol, int? limit = null, CancellationToken ct = default) =>
             _http.Send(HttpMethod.Get, "/fapi/v1/depth", new Dictionary<string, object> { ["symbol"] = symbol, ["limit"] = limit }, false, t => new BinanceFuturesOrderBook
             {
-                Symbol = symbol,
                 Bids = t["bids"].Select(Entry).ToList(),
                 Asks = t["asks"].Select(Entry).ToList(),
             });
 
-        private static BinanceOrderBookEntry Entry(JToken e) => new BinanceOrderBookEntry { Price = (decimal) e[0], Quantity = (decimal) e[1] };
+        private static BinanceOrderBookEntry Entry(JToken e) => new BinanceOrderBookEntry { Price = (decimal) e[0] };
     }
 
     public class BinanceRestClientUsdFuturesApiAccount
@@ -286,7 +259,6 @@ namespace Binance.Net.Clients
                 {
                     Symbol = (string) p["symbol"],
                     Quantity = (decimal) p["positionAmt"],
-                    EntryPrice = (decimal) p["entryPrice"],
                 }).ToList(),
             });
 
@@ -379,7 +351,7 @@ namespace Binance.Net.Clients
         public BinanceSocketClientSpotApi SpotApi { get; }
 
         internal Task<CallResult<UpdateSubscription>> Subscribe(string path, Action<JObject> onMessage) =>
-            _subscriptions.Subscribe((_defaults.Environment ?? BinanceEnvironment.Live).SocketAddress + path, onMessage);
+            _subscriptions.Subscribe(BinanceEnvironment.Live.SocketAddress + path, onMessage);
 
         public Task UnsubscribeAllAsync() => _subscriptions.UnsubscribeAllAsync();
 
@@ -394,13 +366,11 @@ namespace Binance.Net.Clients
             {
                 var trade = new BinanceStreamAggregatedTrade
                 {
-                    Id = (long) m["a"],
                     Symbol = (string) m["s"],
                     Price = (decimal) m["p"],
-                    Quantity = (decimal) m["q"],
                     TradeTime = BinanceHttp.Time(m["T"]),
                 };
-                onMessage(new DataEvent<BinanceStreamAggregatedTrade>(trade, trade.Symbol, DateTime.UtcNow));
+                onMessage(new DataEvent<BinanceStreamAggregatedTrade>(trade));
             });
     }
 
@@ -440,8 +410,7 @@ namespace Binance.Net.Clients
             _client.Subscribe("/ws/" + listenKey, m =>
             {
                 if ((string) m["e"] != "listenKeyExpired" || onListenKeyExpired == null) return;
-                var ev = new BinanceStreamEvent { Event = "listenKeyExpired", EventTime = BinanceHttp.Time(m["E"]) };
-                onListenKeyExpired(new DataEvent<BinanceStreamEvent>(ev, null, DateTime.UtcNow));
+                onListenKeyExpired(new DataEvent<BinanceStreamEvent>(new BinanceStreamEvent()));
             });
     }
 

@@ -6,8 +6,6 @@ namespace Coinbase.Pro.Models
 {
     public class TickerEvent
     {
-        public string Type { get; set; }
-        public string ProductId { get; set; }
         public decimal Price { get; set; }
         public DateTimeOffset Time { get; set; }
     }
@@ -27,8 +25,6 @@ namespace Coinbase.Pro.WebSockets
                 if ((string) m["type"] != "ticker") return false;
                 info = new Coinbase.Pro.Models.TickerEvent
                 {
-                    Type = "ticker",
-                    ProductId = (string) m["product_id"],
                     Price = decimal.Parse((string) m["price"], System.Globalization.CultureInfo.InvariantCulture),
                     Time = DateTimeOffset.Parse((string) m["time"], System.Globalization.CultureInfo.InvariantCulture),
                 };

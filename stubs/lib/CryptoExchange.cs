@@ -77,30 +77,14 @@ namespace CryptoExchange.Net.Objects.Sockets
 {
     public class DataEvent<T>
     {
-        public DataEvent(T data, string symbol, DateTime receiveTime)
-        {
-            Data = data;
-            Symbol = symbol;
-            ReceiveTime = receiveTime;
-        }
+        public DataEvent(T data) => Data = data;
 
         public T Data { get; }
-        public string Symbol { get; }
-        public DateTime ReceiveTime { get; }
     }
 
     public class UpdateSubscription
     {
-        private readonly Func<Task> _close;
-
-        internal UpdateSubscription(int id, Func<Task> close)
-        {
-            Id = id;
-            _close = close;
-        }
-
-        public int Id { get; }
-        public Task CloseAsync() => _close();
+        internal UpdateSubscription() { }
     }
 }
 
@@ -110,7 +94,6 @@ namespace CryptoExchange.Net.Sockets
     internal sealed class SocketSubscriptions
     {
         private readonly List<(ClientWebSocket Socket, CancellationTokenSource Cancel)> _sockets = new();
-        private int _nextId;
 
         internal async Task<CallResult<UpdateSubscription>> Subscribe(string url, Action<JObject> onMessage)
         {
@@ -127,7 +110,7 @@ namespace CryptoExchange.Net.Sockets
             }
             lock (_sockets) _sockets.Add((socket, cancel));
             _ = Task.Run(() => Receive(socket, cancel.Token, onMessage));
-            return new CallResult<UpdateSubscription>(new UpdateSubscription(Interlocked.Increment(ref _nextId), () => Close(socket, cancel)), null);
+            return new CallResult<UpdateSubscription>(new UpdateSubscription(), null);
         }
 
         private static async Task Receive(ClientWebSocket socket, CancellationToken cancel, Action<JObject> onMessage)
@@ -148,9 +131,10 @@ namespace CryptoExchange.Net.Sockets
                     {
                         onMessage(JObject.Parse(json));
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // A failing handler does not end the subscription.
+                        // A failing handler does not end the subscription; its exception is shown.
+                        Console.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} Exception from a socket handler: {ex.Message}");
                     }
                 }
             }

@@ -9,20 +9,15 @@ namespace Google.Cloud.Firestore
     public sealed class FirestoreDb
     {
         internal static readonly object FileLock = new object();
-        public string ProjectId { get; }
         internal string Root { get; }
 
-        private FirestoreDb(string projectId, string root)
-        {
-            ProjectId = projectId;
-            Root = root;
-        }
+        private FirestoreDb(string root) => Root = root;
 
         public static FirestoreDb Create(string projectId = null)
         {
             var root = Environment.GetEnvironmentVariable("FIRESTORE_STANDIN_DIR");
             if (string.IsNullOrEmpty(root)) root = "firestore";
-            return new FirestoreDb(projectId, Path.GetFullPath(root));
+            return new FirestoreDb(Path.GetFullPath(root));
         }
 
         public CollectionReference Collection(string path) => new CollectionReference(this, path);
@@ -77,8 +72,6 @@ namespace Google.Cloud.Firestore
     {
         internal CollectionReference(FirestoreDb db, string id) : base(db, id, new List<(string, object)>()) { }
 
-        public string Id => CollectionId;
-
         public DocumentReference Document(string path) => new DocumentReference(Database, CollectionId, path);
     }
 
@@ -86,7 +79,6 @@ namespace Google.Cloud.Firestore
     {
         internal QuerySnapshot(IReadOnlyList<DocumentSnapshot> documents) => Documents = documents;
         public IReadOnlyList<DocumentSnapshot> Documents { get; }
-        public int Count => Documents.Count;
     }
 
     public sealed class SetOptions
@@ -99,8 +91,7 @@ namespace Google.Cloud.Firestore
 
     public sealed class WriteResult
     {
-        internal WriteResult(DateTime updateTime) => UpdateTime = updateTime;
-        public DateTime UpdateTime { get; }
+        internal WriteResult() { }
     }
 
     public sealed class DocumentReference
@@ -115,7 +106,7 @@ namespace Google.Cloud.Firestore
             Id = id;
         }
 
-        public string Id { get; }
+        internal string Id { get; }
         private string FilePath => Path.Combine(_db.Root, _collection, Id + ".json");
 
         internal DocumentSnapshot Read()
@@ -145,7 +136,7 @@ namespace Google.Cloud.Firestore
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                 File.WriteAllText(FilePath, JsonConvert.SerializeObject(data, Formatting.Indented), new System.Text.UTF8Encoding(false));
             }
-            return Task.FromResult(new WriteResult(DateTime.UtcNow));
+            return Task.FromResult(new WriteResult());
         }
 
         // Nested maps are merged field by field; any other value replaces the stored one.

@@ -13,26 +13,11 @@ using HyperLiquid.Net.Objects.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace HyperLiquid.Net
-{
-    public class HyperLiquidEnvironment
-    {
-        private HyperLiquidEnvironment(string name) => Name = name;
-
-        public string Name { get; }
-        public string RestClientAddress => StandInAddress.From("HYPERLIQUID_STANDIN_URL");
-        internal string SocketClientAddress => "ws" + RestClientAddress.Substring(4);
-
-        public static HyperLiquidEnvironment Live { get; } = new HyperLiquidEnvironment("live");
-        public static HyperLiquidEnvironment Testnet { get; } = new HyperLiquidEnvironment("testnet");
-    }
-}
-
 namespace HyperLiquid.Net.Enums
 {
     public enum OrderSide { Buy, Sell }
-    public enum OrderType { Market, Limit }
-    public enum OrderStatus { Open, Filled, Canceled, Rejected }
+    public enum OrderType { Market }
+    public enum OrderStatus { Open, Filled }
 }
 
 namespace HyperLiquid.Net.Objects.Models
@@ -40,27 +25,19 @@ namespace HyperLiquid.Net.Objects.Models
     public class HyperLiquidTrade
     {
         public string Symbol { get; set; }
-        public OrderSide Side { get; set; }
         public decimal Price { get; set; }
-        public decimal Quantity { get; set; }
         public DateTime Timestamp { get; set; }
-        public long TradeId { get; set; }
     }
 
     public class HyperLiquidMarginSummary
     {
         public decimal AccountValue { get; set; }
-        public decimal TotalMarginUsed { get; set; }
-        public decimal TotalNotionalPosition { get; set; }
-        public decimal TotalRawUsd { get; set; }
     }
 
     public class HyperLiquidPositionInfo
     {
         public string Symbol { get; set; }
-        public decimal? AverageEntryPrice { get; set; }
         public decimal? PositionQuantity { get; set; }
-        public decimal? UnrealizedPnl { get; set; }
     }
 
     public class HyperLiquidPosition
@@ -72,7 +49,6 @@ namespace HyperLiquid.Net.Objects.Models
     {
         public HyperLiquidPosition[] Positions { get; set; }
         public decimal Withdrawable { get; set; }
-        public DateTime Timestamp { get; set; }
         public HyperLiquidMarginSummary MarginSummary { get; set; }
     }
 
@@ -80,8 +56,6 @@ namespace HyperLiquid.Net.Objects.Models
     {
         public long OrderId { get; set; }
         public OrderStatus Status { get; set; }
-        public decimal? FilledQuantity { get; set; }
-        public decimal? AveragePrice { get; set; }
     }
 }
 
@@ -90,7 +64,6 @@ namespace HyperLiquid.Net.Clients
     public class HyperLiquidRestOptions
     {
         public ApiCredentials ApiCredentials { get; set; }
-        public HyperLiquidEnvironment Environment { get; set; } = HyperLiquidEnvironment.Live;
     }
 
     public class HyperLiquidRestClient
@@ -120,7 +93,7 @@ namespace HyperLiquid.Net.Clients
             try
             {
                 var json = JsonConvert.SerializeObject(body);
-                var request = new HttpRequestMessage(HttpMethod.Post, (_options.Environment ?? HyperLiquidEnvironment.Live).RestClientAddress + path)
+                var request = new HttpRequestMessage(HttpMethod.Post, StandInAddress.From("HYPERLIQUID_STANDIN_URL") + path)
                 {
                     Content = new StringContent(json, Encoding.UTF8, "application/json"),
                 };
@@ -164,22 +137,13 @@ namespace HyperLiquid.Net.Clients
             _http.Post("/info", new { type = "clearinghouseState", user = address ?? _http.Address }, false, t => new HyperLiquidFuturesAccount
             {
                 Withdrawable = (decimal) t["withdrawable"],
-                Timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long) t["time"]).UtcDateTime,
-                MarginSummary = new HyperLiquidMarginSummary
-                {
-                    AccountValue = (decimal) t["marginSummary"]["accountValue"],
-                    TotalMarginUsed = (decimal) t["marginSummary"]["totalMarginUsed"],
-                    TotalNotionalPosition = (decimal) t["marginSummary"]["totalNtlPos"],
-                    TotalRawUsd = (decimal) t["marginSummary"]["totalRawUsd"],
-                },
+                MarginSummary = new HyperLiquidMarginSummary { AccountValue = (decimal) t["marginSummary"]["accountValue"] },
                 Positions = t["assetPositions"].Select(p => new HyperLiquidPosition
                 {
                     Position = new HyperLiquidPositionInfo
                     {
                         Symbol = (string) p["position"]["coin"],
                         PositionQuantity = (decimal) p["position"]["szi"],
-                        AverageEntryPrice = (decimal) p["position"]["entryPx"],
-                        UnrealizedPnl = (decimal) p["position"]["unrealizedPnl"],
                     },
                 }).ToArray(),
             });
@@ -203,7 +167,7 @@ namespace HyperLiquid.Net.Clients
                 var status = t["response"]["data"]["statuses"][0];
                 var filled = status["filled"];
                 return filled != null
-                    ? new HyperLiquidOrderResult { OrderId = (long) filled["oid"], Status = OrderStatus.Filled, FilledQuantity = (decimal) filled["totalSz"], AveragePrice = (decimal) filled["avgPx"] }
+                    ? new HyperLiquidOrderResult { OrderId = (long) filled["oid"], Status = OrderStatus.Filled }
                     : new HyperLiquidOrderResult { OrderId = (long) status["resting"]["oid"], Status = OrderStatus.Open };
             });
 
@@ -228,18 +192,15 @@ namespace HyperLiquid.Net.Clients
         public HyperLiquidSocketClientFuturesApi FuturesApi { get; }
 
         internal Task<CallResult<UpdateSubscription>> SubscribeTrades(string symbol, Action<DataEvent<HyperLiquidTrade[]>> onMessage) =>
-            _subscriptions.Subscribe(HyperLiquidEnvironment.Live.SocketClientAddress + "/hl/ws/" + symbol, m =>
+            _subscriptions.Subscribe("ws" + StandInAddress.From("HYPERLIQUID_STANDIN_URL").Substring(4) + "/hl/ws/" + symbol, m =>
             {
                 var trades = m["data"].Select(d => new HyperLiquidTrade
                 {
                     Symbol = (string) d["coin"],
-                    Side = (string) d["side"] == "B" ? OrderSide.Buy : OrderSide.Sell,
                     Price = (decimal) d["px"],
-                    Quantity = (decimal) d["sz"],
                     Timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long) d["time"]).UtcDateTime,
-                    TradeId = (long) d["tid"],
                 }).ToArray();
-                onMessage(new DataEvent<HyperLiquidTrade[]>(trades, symbol, DateTime.UtcNow));
+                onMessage(new DataEvent<HyperLiquidTrade[]>(trades));
             });
 
         public Task UnsubscribeAllAsync() => _subscriptions.UnsubscribeAllAsync();

@@ -1,8 +1,9 @@
 // Stand-in for the exchange (Binance USD-M futures and spot, as the Binance.Net stand-in calls it):
 // it replays a trades file to the trade subscribers, fills orders against the replayed prices,
-// keeps each configured account's balance and positions, and serves hourly klines from a history
-// file. Lines of the trades file whose symbol has a '-' (BTC-USD) go to the Coinbase relay. The
-// HyperLiquid side has accounts of its own and trades coin C at the replayed prices of C + USDT.
+// keeps each configured account's balance, positions and listen keys (which expire unless kept
+// alive), and serves hourly klines from a history file. Lines of the trades file whose symbol has
+// a '-' (BTC-USD) go to the Coinbase relay. The HyperLiquid side has accounts of its own and trades
+// coin C at the replayed prices of C + USDT.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -27,7 +28,7 @@ namespace StandInServer
     {
         public long Id;
         public string ClientOrderId, Symbol, Side, Type, Status = "NEW";
-        public decimal Price, Quantity, Filled, AvgPrice;
+        public decimal Price, Quantity;
         public ExchangeAccount Owner;
     }
 
@@ -41,8 +42,10 @@ namespace StandInServer
         private readonly Dictionary<string, ExchangeAccount> _accounts, _hlAccounts;
         private readonly Dictionary<long, ExchangeOrder> _orders = new();
         private readonly ConcurrentDictionary<WebSocket, (string Topic, SemaphoreSlim Gate)> _subscribers = new();
-        private readonly int _startDelay, _pace;
-        private long _nextOrder = 1000000, _nextTrade;
+        private readonly Dictionary<string, (ExchangeAccount Owner, DateTime Expires)> _listenKeys = new();
+        private readonly int _startDelay, _pace, _listenKeyMinutes;
+        private readonly Timer _expiry;
+        private long _nextOrder = 1000000;
         private int _replayStarted;
 
         public Exchange(IConfiguration config)
@@ -51,6 +54,8 @@ namespace StandInServer
             _history = ReadTrades(config["Exchange:HistoryFile"] ?? "replay/history.csv");
             _startDelay = int.Parse(config["Exchange:StartDelay"] ?? "20", Inv);
             _pace = int.Parse(config["Exchange:Pace"] ?? "1000", Inv);
+            _listenKeyMinutes = int.Parse(config["Exchange:ListenKeyMinutes"] ?? "60", Inv);
+            _expiry = new Timer(_ => _ = ExpireListenKeys(), null, 1000, 1000);
             _accounts = config.GetSection("Exchange:Accounts").GetChildren()
                 .Select(s => new ExchangeAccount { ApiKey = s["ApiKey"], Secret = s["Secret"], Balance = decimal.Parse(s["Balance"] ?? "0", Inv) })
                 .ToDictionary(a => a.ApiKey);
@@ -127,17 +132,23 @@ namespace StandInServer
                 foreach (var o in _orders.Values.Where(o => o.Status == "NEW" && o.Symbol == t.Symbol && Reaches(o, t.Price)).ToList())
                     Fill(o, o.Price);
             }
-            long ms = new DateTimeOffset(t.Time).ToUnixTimeMilliseconds(), id = Interlocked.Increment(ref _nextTrade);
+            long ms = new DateTimeOffset(t.Time).ToUnixTimeMilliseconds();
             var messages = new Dictionary<string, string>();
             if (t.Symbol.Contains('-'))
-                messages["coinbase"] = JsonConvert.SerializeObject(new { type = "ticker", product_id = t.Symbol, price = t.Price.ToString(Inv), time = t.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", Inv) });
+                messages["coinbase"] = JsonConvert.SerializeObject(new { type = "ticker", price = t.Price.ToString(Inv), time = t.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", Inv) });
             else
-                messages[t.Symbol.ToLowerInvariant() + "@aggTrade"] = JsonConvert.SerializeObject(new { e = "aggTrade", E = ms, s = t.Symbol, a = id, p = t.Price.ToString(Inv), q = "1", T = ms, m = false });
+                messages[t.Symbol.ToLowerInvariant() + "@aggTrade"] = JsonConvert.SerializeObject(new { s = t.Symbol, p = t.Price.ToString(Inv), T = ms });
             if (t.Symbol.EndsWith("USDT"))
             {
                 var coin = t.Symbol.Substring(0, t.Symbol.Length - 4);
-                messages["hl:" + coin] = JsonConvert.SerializeObject(new { channel = "trades", data = new[] { new { coin, side = "B", px = t.Price.ToString(Inv), sz = "1", time = ms, tid = id } } });
+                messages["hl:" + coin] = JsonConvert.SerializeObject(new { channel = "trades", data = new[] { new { coin, px = t.Price.ToString(Inv), time = ms } } });
             }
+            await Send(messages);
+        }
+
+        /// <summary>Each message goes to every subscriber of its topic.</summary>
+        private async Task Send(Dictionary<string, string> messages)
+        {
             foreach (var (ws, sub) in _subscribers.Where(kv => messages.ContainsKey(kv.Value.Topic)).Select(kv => (kv.Key, kv.Value)))
             {
                 var msg = messages[sub.Topic];
@@ -154,6 +165,22 @@ namespace StandInServer
                     sub.Gate.Release();
                 }
             }
+        }
+
+        /// <summary>A listen key not kept alive in time is dropped, and its stream gets the expiry event.</summary>
+        private async Task ExpireListenKeys()
+        {
+            var messages = new Dictionary<string, string>();
+            lock (_lock)
+            {
+                foreach (var key in _listenKeys.Where(k => k.Value.Expires <= DateTime.UtcNow).Select(k => k.Key).ToList())
+                {
+                    _listenKeys.Remove(key);
+                    Log($"Listen key expired: {key}");
+                    messages[key] = JsonConvert.SerializeObject(new { e = "listenKeyExpired" });
+                }
+            }
+            await Send(messages);
         }
 
         private static bool Reaches(ExchangeOrder o, decimal price) => o.Side == "BUY" ? price <= o.Price : price >= o.Price;
@@ -177,8 +204,6 @@ namespace StandInServer
             }
             acc.Positions[o.Symbol] = p;
             o.Status = "FILLED";
-            o.Filled = o.Quantity;
-            o.AvgPrice = price;
             Log($"Filled order {o.Id} {o.Side} {o.Quantity} {o.Symbol} @{price} (position {p.Qty})");
         }
 
@@ -186,8 +211,7 @@ namespace StandInServer
 
         private static object OrderJson(ExchangeOrder o) => new
         {
-            orderId = o.Id, clientOrderId = o.ClientOrderId, symbol = o.Symbol, side = o.Side, type = o.Type, status = o.Status,
-            price = o.Price.ToString(Inv), origQty = o.Quantity.ToString(Inv), executedQty = o.Filled.ToString(Inv), avgPrice = o.AvgPrice.ToString(Inv),
+            orderId = o.Id, clientOrderId = o.ClientOrderId, status = o.Status,
         };
 
         /// <summary>The API key must be configured and the HMAC-SHA256 signature of the query made with its secret.</summary>
@@ -230,8 +254,8 @@ namespace StandInServer
                     if (!_last.TryGetValue(symbol, out var last)) return Fail(400, -1121, "Invalid symbol.");
                     // Best bid and ask one hundredth of a percent around the last trade price.
                     decimal step = Math.Round(last * 0.0001m, 8);
-                    var bids = Enumerable.Range(1, 5).Select(i => new[] { (last - i * step).ToString(Inv), "1" });
-                    var asks = Enumerable.Range(1, 5).Select(i => new[] { (last + i * step).ToString(Inv), "1" });
+                    var bids = Enumerable.Range(1, 5).Select(i => new[] { (last - i * step).ToString(Inv) });
+                    var asks = Enumerable.Range(1, 5).Select(i => new[] { (last + i * step).ToString(Inv) });
                     return Results.Json(new { bids, asks });
                 }
             }).RequireHost(host);
@@ -249,23 +273,36 @@ namespace StandInServer
                         availableBalance = (acc.Balance + upnl).ToString(Inv),
                         totalUnrealizedProfit = upnl.ToString(Inv),
                         assets = new[] { new { asset = "USDT", walletBalance = acc.Balance.ToString(Inv), availableBalance = (acc.Balance + upnl).ToString(Inv), unrealizedProfit = upnl.ToString(Inv) } },
-                        positions = acc.Positions.Select(p => new { symbol = p.Key, positionAmt = p.Value.Qty.ToString(Inv), entryPrice = p.Value.Entry.ToString(Inv) }),
+                        positions = acc.Positions.Select(p => new { symbol = p.Key, positionAmt = p.Value.Qty.ToString(Inv) }),
                     });
                 }
             }).RequireHost(host);
 
             app.MapPost("/fapi/v1/listenKey", (HttpRequest r) =>
             {
-                if (Authenticate(r, out var error) == null) return error;
+                var acc = Authenticate(r, out var error);
+                if (acc == null) return error;
                 var key = "lk-" + Guid.NewGuid().ToString("N");
+                lock (_lock) _listenKeys[key] = (acc, DateTime.UtcNow.AddMinutes(_listenKeyMinutes));
                 Log($"Listen key started: {key}");
                 return Results.Json(new { listenKey = key });
             }).RequireHost(host);
 
             app.MapPut("/fapi/v1/listenKey", (HttpRequest r) =>
             {
-                if (Authenticate(r, out var error) == null) return error;
-                Log($"Listen key kept alive: {r.Query["listenKey"]}");
+                var acc = Authenticate(r, out var error);
+                if (acc == null) return error;
+                string key = r.Query["listenKey"];
+                lock (_lock)
+                {
+                    if (!_listenKeys.TryGetValue(key ?? "", out var held) || held.Owner != acc)
+                    {
+                        Log($"Listen key refused: {key}");
+                        return Fail(400, -1125, "This listenKey does not exist.");
+                    }
+                    _listenKeys[key] = (acc, DateTime.UtcNow.AddMinutes(_listenKeyMinutes));
+                }
+                Log($"Listen key kept alive: {key}");
                 return Results.Json(new { });
             }).RequireHost(host);
 
@@ -358,17 +395,11 @@ namespace StandInServer
                 {
                     var positions = acc.Positions.Where(p => p.Value.Qty != 0).Select(p => new
                     {
-                        type = "oneWay",
-                        position = new
-                        {
-                            coin = p.Key.Substring(0, p.Key.Length - 4), szi = p.Value.Qty.ToString(Inv), entryPx = p.Value.Entry.ToString(Inv),
-                            unrealizedPnl = (p.Value.Qty * (_last[p.Key] - p.Value.Entry)).ToString(Inv),
-                        },
+                        position = new { coin = p.Key.Substring(0, p.Key.Length - 4), szi = p.Value.Qty.ToString(Inv) },
                     }).ToList();
                     decimal upnl = acc.Positions.Sum(p => p.Value.Qty * (_last[p.Key] - p.Value.Entry));
-                    decimal notional = acc.Positions.Sum(p => Math.Abs(p.Value.Qty) * _last[p.Key]);
-                    var summary = new { accountValue = (acc.Balance + upnl).ToString(Inv), totalMarginUsed = "0", totalNtlPos = notional.ToString(Inv), totalRawUsd = acc.Balance.ToString(Inv) };
-                    return Results.Json(new { marginSummary = summary, withdrawable = (acc.Balance + upnl).ToString(Inv), assetPositions = positions, time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
+                    var summary = new { accountValue = (acc.Balance + upnl).ToString(Inv) };
+                    return Results.Json(new { marginSummary = summary, withdrawable = (acc.Balance + upnl).ToString(Inv), assetPositions = positions });
                 }
             }).RequireHost(host);
 
@@ -405,7 +436,7 @@ namespace StandInServer
                     Log($"HyperLiquid order {o.Id} {o.Type} {o.Side} {o.Quantity} {action["coin"]}");
                     if (o.Type == "MARKET" || Reaches(o, last)) Fill(o, last);
                     object status = o.Status == "FILLED"
-                        ? new { filled = new { oid = o.Id, totalSz = o.Filled.ToString(Inv), avgPx = o.AvgPrice.ToString(Inv) } }
+                        ? new { filled = new { oid = o.Id } }
                         : new { resting = new { oid = o.Id } };
                     return Results.Json(new { status = "ok", response = new { type = "order", data = new { statuses = new[] { status } } } });
                 }

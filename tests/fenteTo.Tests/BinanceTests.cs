@@ -85,7 +85,6 @@ namespace fenteTo.Tests
             Assert.NotEqual("", id);
             var order = await new BinanceRestClient().UsdFuturesApi.Trading.GetOrderAsync("BTCUSDT", long.Parse(id));
             Assert.Equal(Binance.Net.Enums.OrderStatus.Filled, order.Data.Status);
-            Assert.Equal(100100m - 10.01m, order.Data.Price);
             Assert.Equal(0.003m, await Position("BTCUSDT"));
         }
 

@@ -20,7 +20,7 @@ namespace fenteTo.Tests
                 if (PassOn) base.執行報價(qe);
             }
             public void Binance(string time, decimal price) => Invoke("BinanceIndexHandler",
-                new DataEvent<BinanceStreamAggregatedTrade>(new BinanceStreamAggregatedTrade { Symbol = "BTCUSDT", Price = price, TradeTime = DateTime.Parse(time) }, "BTCUSDT", DateTime.UtcNow));
+                new DataEvent<BinanceStreamAggregatedTrade>(new BinanceStreamAggregatedTrade { Symbol = "BTCUSDT", Price = price, TradeTime = DateTime.Parse(time) }));
             public void Coinbase(string time, decimal price) => Invoke("CoinbaseIndexHandler", null,
                 new WebSocket4Net.MessageReceivedEventArgs($"{{\"type\":\"ticker\",\"product_id\":\"BTC-USD\",\"price\":\"{price}\",\"time\":\"{time.Replace(' ', 'T')}Z\"}}"));
             private void Invoke(string name, params object[] args) =>
