@@ -20,7 +20,7 @@ namespace Binance.Net
         private BinanceEnvironment() { }
 
         public string UsdFuturesRestAddress => StandInAddress.From("BINANCE_STANDIN_URL");
-        internal string SocketAddress => "ws" + UsdFuturesRestAddress.Substring(4);
+        internal string SocketAddress => StandInAddress.Socket("BINANCE_STANDIN_URL");
 
         public static BinanceEnvironment Live { get; } = new BinanceEnvironment();
         public static BinanceEnvironment Testnet { get; } = new BinanceEnvironment();
@@ -331,15 +331,10 @@ namespace Binance.Net.Clients
 
     public class BinanceSocketClient : IDisposable
     {
-        private static BinanceSocketOptions _defaults = new BinanceSocketOptions();
         private readonly SocketSubscriptions _subscriptions = new SocketSubscriptions();
 
-        public static void SetDefaultOptions(Action<BinanceSocketOptions> configure)
-        {
-            var options = new BinanceSocketOptions();
-            configure(options);
-            _defaults = options;
-        }
+        /// <summary>The stand-in's public streams need no credentials, so the options are not kept.</summary>
+        public static void SetDefaultOptions(Action<BinanceSocketOptions> configure) => configure(new BinanceSocketOptions());
 
         public BinanceSocketClient()
         {

@@ -35,6 +35,9 @@ namespace CryptoExchange.Net.Authentication
             var url = Environment.GetEnvironmentVariable(variable);
             return (string.IsNullOrEmpty(url) ? "http://localhost:5080" : url).TrimEnd('/');
         }
+
+        /// <summary>The same address with ws:// for http://.</summary>
+        internal static string Socket(string variable) => "ws" + From(variable).Substring(4);
     }
 }
 

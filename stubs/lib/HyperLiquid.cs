@@ -192,7 +192,7 @@ namespace HyperLiquid.Net.Clients
         public HyperLiquidSocketClientFuturesApi FuturesApi { get; }
 
         internal Task<CallResult<UpdateSubscription>> SubscribeTrades(string symbol, Action<DataEvent<HyperLiquidTrade[]>> onMessage) =>
-            _subscriptions.Subscribe("ws" + StandInAddress.From("HYPERLIQUID_STANDIN_URL").Substring(4) + "/hl/ws/" + symbol, m =>
+            _subscriptions.Subscribe(StandInAddress.Socket("HYPERLIQUID_STANDIN_URL") + "/hl/ws/" + symbol, m =>
             {
                 var trades = m["data"].Select(d => new HyperLiquidTrade
                 {
