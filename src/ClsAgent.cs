@@ -126,12 +126,14 @@ namespace fenteTo
                         string msg = "RESTART and login again...";
                         Global.AddInfo(msg);
                         // Logout stops the timer, and this method runs inside it; DoLogin's
-                        // fire-and-forget StartTimer does not start a new loop if the marker is
-                        // still set at that moment.
+                        // fire-and-forget StartTimer starts a new loop, and this one ends at its
+                        // next check since its marker was replaced.
                         await DoLogout();
                         await Task.Delay(2000);
                         Global.workGroup.Start();
                         await DoLogin(Global.account);
+                        // A failed login starts no timer, so it is tried again every 100 seconds.
+                        while (_broker == null) { await Task.Delay(100000); await DoLogin(Global.account); }
                         await Global.workGroup.PreData();
                     }
                 }
@@ -151,14 +153,19 @@ namespace fenteTo
                         await Global.monitor.SendMessage(msg);
                         await ClsUtil.TeleString(msg);
                         await DoLogout();
-                        await Task.Delay(2000);
-                        await DoLogin(Global.account);
-                        // DoLogin clears the broker on failure, which is how success is told apart
-                        // here.
-                        msg = (_broker != null) ? "Reconnected." : "Failed to connect.";
-                        Global.AddInfo(msg);
-                        await Global.monitor.SendMessage(msg);
-                        await ClsUtil.TeleString(msg);
+                        // A failed login starts no timer, so it is tried again every 100 seconds
+                        // until it succeeds.
+                        for (int wait = 2000; _broker == null; wait = 100000)
+                        {
+                            await Task.Delay(wait);
+                            await DoLogin(Global.account);
+                            // DoLogin clears the broker on failure, which is how success is told apart
+                            // here.
+                            msg = (_broker != null) ? "Reconnected." : "Failed to connect.";
+                            Global.AddInfo(msg);
+                            await Global.monitor.SendMessage(msg);
+                            await ClsUtil.TeleString(msg);
+                        }
                     }
                 }
             }

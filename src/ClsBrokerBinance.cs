@@ -36,6 +36,7 @@ public class ClsBrokerBinance : ClsBroker
         BinanceSocketClient.SetDefaultOptions(options =>
         {
             options.ApiCredentials = new ApiCredentials(account.APIKey, account.Secret);
+            options.Environment = testnet ? BinanceEnvironment.Testnet : BinanceEnvironment.Live;
         });
     }
 
@@ -75,8 +76,9 @@ public class ClsBrokerBinance : ClsBroker
     }
     private async Task<bool> DoLoginKern()
     {
-        // A fresh socket client on every attempt, so subscriptions from a failed attempt are not
-        // carried into the next one.
+        // The client of a failed attempt is unsubscribed and dropped, and a fresh one made, so
+        // its subscriptions are not carried into the next one.
+        await DoUnsubscribeBinance();
         _socketClient = new BinanceSocketClient();
 
         if (_retried > 0)
@@ -253,6 +255,7 @@ public class ClsBrokerBinance : ClsBroker
         // DoKeepAlive renews this key, so it must be set before keep-alive runs.
         _listenKey = info.Data;
         var info2 = await _socketClient.UsdFuturesApi.Account.SubscribeToUserDataUpdatesAsync(_listenKey, null, null, null, null, null, onListenKeyExpired, null, null, null);
+        ValidateInfo(info2.Success, info2.Error);
     }
     private async Task DoSubscribeProducts()
     {
@@ -784,6 +787,11 @@ public class ClsBrokerBinance : ClsBroker
                     }
 
                     var info0b = await client.UsdFuturesApi.ExchangeData.GetOrderBookAsync(symbol, 5);
+                    if (!info0b.Success)
+                    {
+                        SmartLimitOrderError($"GetOrderBookAsync code={info0b.Error?.Code} msg={info0b.Error?.Message}");
+                        continue;
+                    }
                     decimal price2 = bs_sign > 0 ? info0b.Data.Bids.First().Price : info0b.Data.Asks.First().Price;
                     // 有設定等單換價時間
                     if (timeout > 0 && i > timeout)

@@ -39,7 +39,7 @@ namespace fenteTo
 
 				await subscriberService.CreateSubscriptionAsync(subscriptionName, topicName, pushConfig: null, ackDeadlineSeconds: 10);
 			}
-			catch (Grpc.Core.RpcException ex)
+			catch (Grpc.Core.RpcException ex) when (ex.StatusCode == Grpc.Core.StatusCode.AlreadyExists)
 			{
 				// Creating a subscription that already exists throws; the existing one is then
 				// reused as it is.

@@ -66,7 +66,7 @@ namespace fenteTo {
       pi.SetValue(obj, value);
     }
     internal static DateTime TimestampToDateTime(long timestamp) {
-      DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
+      DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).UtcDateTime;
       return dateTime;
     }
     internal static long DateTimeToTimestamp(DateTime dt) {
@@ -122,7 +122,7 @@ namespace fenteTo {
       try {
         string url = $"https://script.google.com/macros/s/";
         url += $"YOUR_SCRIPT_ID/exec?say=";
-        url += $"[worker-{Global.auth.packerId}] {Global.auth.serverId} {info}";
+        url += Uri.EscapeDataString($"[worker-{Global.auth.packerId}] {Global.auth.serverId} {info}");
         using (var client = new HttpClient()) {
           HttpResponseMessage result = await client.GetAsync(url);
           Global.AddInfo($"Send CyperBot: {result.StatusCode}");

@@ -108,6 +108,8 @@ namespace fenteTo {
       if (Log != null)
         Log.Info(message);
       Program.ProgramExit(-1);
+      // The caller does not go on with the invalid value: it waits here for the delayed exit.
+      Thread.Sleep(Timeout.Infinite);
     }
     internal static void Assert(bool flag, string msg) {
       if (!flag)

@@ -223,7 +223,7 @@ namespace fenteTo
             if (sti.orderId != 0)
             {
                 Global.AddInfo($"Remove limit order {sti.orderId}");
-                string symbol = 交易貨幣 + 基礎貨幣;
+                string symbol = sti.幣別 + 基礎貨幣;
                 await Global.agent.DoCancelOrder(symbol, sti.orderId.ToString());
                 sti.orderId = 0;
             }

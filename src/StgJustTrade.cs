@@ -39,13 +39,13 @@ namespace fenteTo
             // with a holding of +2 gives 口數 = -5.
             decimal 口數 = 固定口數 - sti.部位 * sti.下單數;
             if (口數 == 0) return;
-            sti.下單數 = Math.Abs(固定口數);
-            sti.部位 = Math.Sign(固定口數);
-            // The item is updated before the trade is prepared. If tr is null the item already
-            // shows the target, so the gap becomes 0 and the trade is not retried.
+            // The item is updated only once the trade is prepared. If tr is null the gap stays,
+            // so the trade is tried again on the next quote.
             var tr = PrepareTrade口數(sti, 交易貨幣, qe.price, 口數, qe, 口數 > 0 ? "買入" : "賣出");
             if (tr != null)
             {
+                sti.下單數 = Math.Abs(固定口數);
+                sti.部位 = Math.Sign(固定口數);
                 if (sti.部位 != 0)
                     sti.進場價 = qe.price;
                 sti.狀態 = sti.部位 > 0 ? enum狀態.作多 : sti.部位 < 0 ? enum狀態.作空 : enum狀態.空手;

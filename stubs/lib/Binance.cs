@@ -1,7 +1,7 @@
 // Stand-in for Binance.Net, which is not served here: the clients, models and enums that src/
 // calls, doing real REST and WebSocket calls against the exchange stand-in (stubs/server). Its
-// address comes from the environment variable BINANCE_STANDIN_URL (default http://localhost:5080),
-// which BinanceEnvironment.Live and .Testnet both carry.
+// address comes from the environment variable BINANCE_STANDIN_URL for BinanceEnvironment.Live and
+// BINANCE_TESTNET_STANDIN_URL for .Testnet (each by default http://localhost:5080).
 using Binance.Net.Enums;
 using Binance.Net.Objects.Models;
 using Binance.Net.Objects.Models.Futures;
@@ -17,13 +17,14 @@ namespace Binance.Net
 {
     public class BinanceEnvironment
     {
-        private BinanceEnvironment() { }
+        private readonly string _variable;
+        private BinanceEnvironment(string variable) => _variable = variable;
 
-        public string UsdFuturesRestAddress => StandInAddress.From("BINANCE_STANDIN_URL");
-        internal string SocketAddress => StandInAddress.Socket("BINANCE_STANDIN_URL");
+        public string UsdFuturesRestAddress => StandInAddress.From(_variable);
+        internal string SocketAddress => StandInAddress.Socket(_variable);
 
-        public static BinanceEnvironment Live { get; } = new BinanceEnvironment();
-        public static BinanceEnvironment Testnet { get; } = new BinanceEnvironment();
+        public static BinanceEnvironment Live { get; } = new BinanceEnvironment("BINANCE_STANDIN_URL");
+        public static BinanceEnvironment Testnet { get; } = new BinanceEnvironment("BINANCE_TESTNET_STANDIN_URL");
     }
 }
 
@@ -118,6 +119,7 @@ namespace Binance.Net.Clients
     public class BinanceSocketOptions
     {
         public ApiCredentials ApiCredentials { get; set; }
+        public BinanceEnvironment Environment { get; set; } = BinanceEnvironment.Live;
     }
 
     public class BinanceRestClient
@@ -331,13 +333,21 @@ namespace Binance.Net.Clients
 
     public class BinanceSocketClient : IDisposable
     {
+        private static BinanceSocketOptions _defaults = new BinanceSocketOptions();
         private readonly SocketSubscriptions _subscriptions = new SocketSubscriptions();
+        private readonly BinanceEnvironment _environment;
 
-        /// <summary>The stand-in's public streams need no credentials, so the options are not kept.</summary>
-        public static void SetDefaultOptions(Action<BinanceSocketOptions> configure) => configure(new BinanceSocketOptions());
+        /// <summary>The stand-in's public streams need no credentials; only the environment is used.</summary>
+        public static void SetDefaultOptions(Action<BinanceSocketOptions> configure)
+        {
+            var options = new BinanceSocketOptions();
+            configure(options);
+            _defaults = options;
+        }
 
         public BinanceSocketClient()
         {
+            _environment = _defaults.Environment ?? BinanceEnvironment.Live;
             UsdFuturesApi = new BinanceSocketClientUsdFuturesApi(this);
             SpotApi = new BinanceSocketClientSpotApi(this);
         }
@@ -346,7 +356,7 @@ namespace Binance.Net.Clients
         public BinanceSocketClientSpotApi SpotApi { get; }
 
         internal Task<CallResult<UpdateSubscription>> Subscribe(string path, Action<JObject> onMessage) =>
-            _subscriptions.Subscribe(BinanceEnvironment.Live.SocketAddress + path, onMessage);
+            _subscriptions.Subscribe(_environment.SocketAddress + path, onMessage);
 
         public Task UnsubscribeAllAsync() => _subscriptions.UnsubscribeAllAsync();
 

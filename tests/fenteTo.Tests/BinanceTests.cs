@@ -1,5 +1,6 @@
 using System.Reflection;
 using Binance.Net.Clients;
+using CryptoExchange.Net.Authentication;
 using fenteTo;
 using Xunit;
 
@@ -37,6 +38,47 @@ namespace fenteTo.Tests
 
             Assert.True(Global.agent.IsLogin);
             Assert.Equal(symbols, string.Join(",", Global.quoteSymbols));
+        }
+
+        [Fact]
+        public async Task A_testnet_account_subscribes_on_the_testnet_address()
+        {
+            await using var standIns = await StandIns.Start();
+            using var store = new TestStore();
+            await Load(store, new Dictionary<string, object>());
+            Global.account.Broker = "testnet";
+            Environment.SetEnvironmentVariable("BINANCE_TESTNET_STANDIN_URL", $"http://localhost:{StandIns.ExchangePort}");
+            Environment.SetEnvironmentVariable("BINANCE_STANDIN_URL", "http://localhost:15099");
+            try
+            {
+                await Global.agent.DoLogin(Global.account);
+
+                Assert.True(Global.agent.IsLogin);
+                Assert.Equal(1, standIns.Subscribers("btcusdt@aggTrade"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BINANCE_STANDIN_URL", $"http://localhost:{StandIns.ExchangePort}");
+            }
+        }
+
+        [Fact]
+        public async Task A_login_that_succeeds_on_its_retry_keeps_one_quote_subscription()
+        {
+            await using var standIns = await StandIns.Start();
+            using var store = new TestStore();
+            await Load(store, new Dictionary<string, object>());
+            Global.account.APIKey = "unknownApiKey0002abcdef";
+
+            var login = Global.agent.DoLogin(Global.account);
+            // The first attempt subscribes, then the exchange refuses the key; the retry comes 15 to 20 s later with a key it takes.
+            Assert.True(await StandIns.WaitFor(() => standIns.Subscribers("btcusdt@aggTrade") == 1));
+            await Task.Delay(1000);
+            BinanceRestClient.SetDefaultOptions(o => o.ApiCredentials = new ApiCredentials(StandIns.ApiKey, StandIns.Secret));
+            await login;
+
+            Assert.True(Global.agent.IsLogin);
+            Assert.True(await StandIns.WaitFor(() => standIns.Subscribers("btcusdt@aggTrade") == 1));
         }
 
         [Fact]
@@ -86,6 +128,24 @@ namespace fenteTo.Tests
             var order = await new BinanceRestClient().UsdFuturesApi.Trading.GetOrderAsync("BTCUSDT", long.Parse(id));
             Assert.Equal(Binance.Net.Enums.OrderStatus.Filled, order.Data.Status);
             Assert.Equal(0.003m, await Position("BTCUSDT"));
+        }
+
+        [Fact]
+        public async Task Stopping_the_second_coins_item_cancels_its_order_on_that_coin()
+        {
+            await using var standIns = await StandIns.Start("2026-12-14 00:00:00,BTCUSDT,100000\n2026-12-14 00:00:00,ETHUSDT,3000");
+            using var store = new TestStore();
+            var stg = await Load(store, new Dictionary<string, object> { ["雙幣"] = "使用", ["第二貨幣"] = "ETH" }, "簡單均線");
+            await Global.agent.DoLogin(Global.account);
+            var id = await Global.agent.DoLimitOrder(new ClsOrder { coin = "ETH", basecoin = "USDT", qty = 0.01m, price = 2000 });
+            var item = stg.listStgItem[1];
+            item.orderId = long.Parse(id);
+
+            await stg.StopStgItem(item, DateTime.Now);
+
+            var order = await new BinanceRestClient().UsdFuturesApi.Trading.GetOrderAsync("ETHUSDT", long.Parse(id));
+            Assert.Equal(Binance.Net.Enums.OrderStatus.Canceled, order.Data.Status);
+            Assert.Equal(0, item.orderId);
         }
 
         [Fact]

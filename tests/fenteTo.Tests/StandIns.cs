@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Reflection;
 using Google.Cloud.PubSub.V1;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,6 +59,11 @@ namespace fenteTo.Tests
         {
             get { lock (_serverQ) return _serverQ.ToList(); }
         }
+
+        /// <summary>The exchange's open streams of a topic, such as btcusdt@aggTrade.</summary>
+        public int Subscribers(string topic) =>
+            ((ConcurrentDictionary<WebSocket, (string Topic, SemaphoreSlim Gate)>) typeof(Exchange).GetField("_subscribers", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(_app.Services.GetRequiredService<Exchange>())).Count(kv => kv.Value.Topic == topic);
 
         public static async Task<bool> WaitFor(Func<bool> condition, int seconds = 15)
         {
