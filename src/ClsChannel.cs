@@ -32,7 +32,7 @@ namespace fenteTo
 			{
 				var subscriberService = await new SubscriberServiceApiClientBuilder { EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
 
-                TopicName topicName = TopicName.FromProjectTopic(Global.projectId, "clientQ");
+                TopicName topicName = TopicName.FromProjectTopic(Global.projectId, Global.topicClient);
 				// subscriptionName is set before the create call so the catch path can still
 				// subscribe to it.
 				subscriptionName = new SubscriptionName(Global.projectId, subid);

@@ -52,9 +52,8 @@ namespace fenteTo
         public async Task SendString(string msg)
         {
             var projectId = Global.projectId;
-            var topicId = "serverQ";
 
-            TopicName topicName = TopicName.FromProjectTopic(projectId, topicId);
+            TopicName topicName = TopicName.FromProjectTopic(projectId, Global.topicServer);
 
             if (_publisher == null)
                 _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();

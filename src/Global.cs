@@ -90,7 +90,7 @@ namespace fenteTo {
       var ver = typeof(Program).Assembly.GetName().Version;
       // Build number counts days since 2000-01-01, in 100 ns ticks: build 9000 maps to 9000 days
       // later, printed as yy.MM.dd.
-      var buildDt = new DateTime(2000, 1, 1).Add(new TimeSpan(24 * 60 * 60 * 10000000L * ver.Build));
+      var buildDt = new DateTime(2000, 1, 1).Add(new TimeSpan(TimeSpan.TicksPerDay * ver.Build));
       return string.Format("v{0:yy.MM.dd}.{1:00000}", buildDt, ver.Revision);
     }
 

@@ -791,7 +791,7 @@ namespace fenteTo
             //server quote 非 MANUAL_QUOTE
             //以 client 本機時間, 檢查 start time & bar design, 比較 client.time 是否要下單
             if (!Global.systemReady) return;
-            if (Server == "MANUAL_QUOTE") return;
+            if (Server == Global.manualQuote) return;
 
             int start = (開始時間 / 100) * 60 + (開始時間 % 100);
             int end = (結束時間 / 100) * 60 + (結束時間 % 100);
