@@ -1,7 +1,7 @@
 namespace fenteTo
 {
     /// <summary>
-    /// Broker 的で親クラス
+    /// Broker の親クラス
     /// 子クラスは各取引所ごとに継承
     /// </summary>
     public class ClsBroker

@@ -210,8 +210,6 @@ public class ClsBrokerBinance : ClsBroker
         var quotes = new List<QuoteEntry>();
         try
         {
-            long start = ClsUtil.DateTimeToTimestamp(dt1);
-            long end = ClsUtil.DateTimeToTimestamp(dt2);
             var info = await client.SpotApi.ExchangeData.GetKlinesAsync(symbol, KlineInterval.OneMinute, dt1, dt2);
             ValidateInfo(info.Success, info.Error);
             foreach (var kx in info.Data)
@@ -801,8 +799,7 @@ public class ClsBrokerBinance : ClsBroker
                     }
                     if (price2 != price)
                     {
-                        OrderSide bs2 = bs_sign > 0 ? OrderSide.Buy : OrderSide.Sell;
-                        var info3 = await client.UsdFuturesApi.Trading.EditOrderAsync(symbol, bs2, qty, price2, orderId: id);
+                        var info3 = await client.UsdFuturesApi.Trading.EditOrderAsync(symbol, bs, qty, price2, orderId: id);
                         if (info3.Success)
                         {
                             String aa = bs_sign > 0 ? "Buy" : "Sell";

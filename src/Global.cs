@@ -120,4 +120,4 @@ namespace fenteTo {
       Assert(token == "BTC" || token == "ETH" || token == "BNB" || token == "XRP" || token == "ADA" || token == "SOL" || token == "DOGE", "Unknown token " + token);
     }
   } // class Global
-} // namespace galroza
+} // namespace fenteTo

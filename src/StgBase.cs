@@ -74,8 +74,7 @@ namespace fenteTo
                 // even indexes are counted.
                 int skip = (雙幣 == enum啟用.不使用) ? 1 : 2;
 
-                decimal qty;
-                qty = 0;
+                decimal qty = 0;
                 for (int i = 0; i < listStgItem.Count; i += skip)
                 {
                     StgItemBase sti = listStgItem[i];
@@ -94,8 +93,7 @@ namespace fenteTo
             {
                 if (雙幣 == enum啟用.不使用) return 0;
 
-                decimal qty;
-                qty = 0;
+                decimal qty = 0;
                 // Odd-index items hold the second coin.
                 for (int i = 1; i < listStgItem.Count; i += 2)
                 {
@@ -280,7 +278,7 @@ namespace fenteTo
                 object[] attrs = p.GetCustomAttributes(typeof(BrowsableAttribute), false);
                 if (attrs.Length > 0)
                 {
-                    BrowsableAttribute ba = (attrs[0] as BrowsableAttribute);
+                    BrowsableAttribute ba = attrs[0] as BrowsableAttribute;
                     // Properties marked [Browsable(false)] are left out of the parameter dump.
                     if (!ba.Browsable) continue;
                 }
@@ -395,7 +393,7 @@ namespace fenteTo
             if (tr != null && tr.模式 == "實單")
             {
                 await DoBinanceOrder(tr);
-            };
+            }
         }
 
         public async Task DoBinanceOrder(ClsTradeRecord tr)

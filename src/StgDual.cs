@@ -129,7 +129,7 @@ namespace fenteTo
             // A zero price or unit gives 0 lots instead of dividing by zero. Otherwise the lot
             // count is rounded to the nearest whole number, e.g. 1000 / (25 × 1) = 40.
             if (price * unit == 0) return 0;
-            else return (decimal) (int)Math.Round(capital / (price * unit));
+            else return (int)Math.Round(capital / (price * unit));
         }
 
         protected virtual async Task UpdateTradeStatus(StgItemBase sti, QuoteEntry qe, int new_pos)
@@ -168,21 +168,21 @@ namespace fenteTo
                 sti.下單數 = 計算口數(cap1, qe.price, sti.unit);
                 sti2.下單數 = 計算口數(cap2, qe.price2, sti2.unit);
                 sti.狀態 = sti.下單數 > 0 ? enum狀態.作多 : enum狀態.空手;
-                sti2.狀態 = sti2.下單數 > 0 ? enum狀態.作空 : enum狀態.空手; ;
+                sti2.狀態 = sti2.下單數 > 0 ? enum狀態.作空 : enum狀態.空手;
             }
             else if (new_pos < 0)
             {
                 sti.下單數 = 計算口數(cap2, qe.price, sti.unit);
                 sti2.下單數 = 計算口數(cap1, qe.price2, sti2.unit);
                 sti.狀態 = sti.下單數 > 0 ? enum狀態.作空 : enum狀態.空手;
-                sti2.狀態 = sti2.下單數 > 0 ? enum狀態.作多 : enum狀態.空手; ;
+                sti2.狀態 = sti2.下單數 > 0 ? enum狀態.作多 : enum狀態.空手;
             }
             else
             {
                 sti.下單數 = 0;
                 sti2.下單數 = 0;
                 sti.狀態 = enum狀態.空手;
-                sti2.狀態 = enum狀態.空手; ;
+                sti2.狀態 = enum狀態.空手;
             }
 
             if (sti.部位 != 0)

@@ -52,7 +52,7 @@ namespace fenteTo
             {
                 string msg = String.Join(",", items
                 .Where(stg => stg.有交易)
-                .Select(item => item.編號.ToString())); ;
+                .Select(item => item.編號.ToString()));
                 if (old_pos != new_pos)
                 {
                     // The order uses the last stored quote for each coin. _qe2 is still null if no

@@ -208,7 +208,7 @@ namespace fenteTo
             if (最大金額 > 0)
                 d = Math.Min(d, 最大金額);
             d = Math.Max(d, 最小金額);
-            return (decimal)(int)Math.Round(d / (price * unit));
+            return (int)Math.Round(d / (price * unit));
         }
     }
 }
