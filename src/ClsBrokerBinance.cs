@@ -11,7 +11,7 @@ namespace fenteTo;
 
 public class ClsBrokerBinance : ClsBroker
 {
-    const String id0 = "x-YOUR_BROKER_ID-";
+    const String brokerIdPrefix = "x-YOUR_BROKER_ID-";
     private bool _testnet;
     BinanceSocketClient _socketClient;
     public String urlApi { get => _testnet ? "https://testnet.binancefuture.com" : "https://fapi.binance.com"; }
@@ -482,21 +482,21 @@ public class ClsBrokerBinance : ClsBroker
         else
         {
             QuoteEntry qe;
-            bool do4 = false;
+            bool matched = false;
             lock (_index_lock)
             {
-                string hh = $"B{s}";
-                string id = $"C{s}";
-                if (_dictQuote.ContainsKey(id))
+                string binanceKey = $"B{s}";
+                string coinbaseKey = $"C{s}";
+                if (_dictQuote.ContainsKey(coinbaseKey))
                 {
-                    qe = _dictQuote[id];
+                    qe = _dictQuote[coinbaseKey];
                     qe.price = data.Data.Price;
 
                     // Clearing drops unmatched seconds from either side. A stale half can never
                     // pair with a later tick.
                     _dictQuote.Clear();
                     _quoted_ts = hm;
-                    do4 = true;
+                    matched = true;
                 }
                 else
                 {
@@ -504,11 +504,11 @@ public class ClsBrokerBinance : ClsBroker
                     qe.symbol = "PINDEX";
                     qe.timestamp = dt;
                     qe.price = data.Data.Price;
-                    _dictQuote[hh] = qe;
+                    _dictQuote[binanceKey] = qe;
                 }
             }
             // Emitted outside the lock so downstream processing does not hold up the other feed.
-            if (do4)
+            if (matched)
                 執行報價(qe);
         }
     }
@@ -538,19 +538,19 @@ public class ClsBrokerBinance : ClsBroker
                 }
 
                 QuoteEntry qe;
-                bool do4 = false;
+                bool matched = false;
                 lock (_index_lock)
                 {
-                    string hh = $"B{s}";
-                    string id = $"C{s}";
-                    if (_dictQuote.ContainsKey(hh))
+                    string binanceKey = $"B{s}";
+                    string coinbaseKey = $"C{s}";
+                    if (_dictQuote.ContainsKey(binanceKey))
                     {
-                        qe = _dictQuote[hh];
+                        qe = _dictQuote[binanceKey];
                         qe.price2 = d.Price;
 
                         _dictQuote.Clear();
                         _quoted_ts = hm;
-                        do4 = true;
+                        matched = true;
                     }
                     else
                     {
@@ -558,10 +558,10 @@ public class ClsBrokerBinance : ClsBroker
                         qe.symbol = "PINDEX";
                         qe.timestamp = dt;
                         qe.price2 = d.Price;
-                        _dictQuote[id] = qe;
+                        _dictQuote[coinbaseKey] = qe;
                     }
                 }
-                if (do4)
+                if (matched)
                     執行報價(qe);
             }
     }
@@ -634,7 +634,7 @@ public class ClsBrokerBinance : ClsBroker
         // Day-to-tenth-of-millisecond stamp. It keeps client ids distinct within a month, but the
         // same id is reused on every retry of this order.
         string tstr = DateTime.Now.ToString("ddHHmmssffff");
-        string brokerId = _no_brokerkey ? null : id0 + Global.auth.packerId + "-" + tstr;
+        string brokerId = _no_brokerkey ? null : brokerIdPrefix + Global.auth.packerId + "-" + tstr;
 
         BinanceRestClient client = new BinanceRestClient();
 
@@ -718,7 +718,7 @@ public class ClsBrokerBinance : ClsBroker
         decimal unit_half = 1m / 10m / unit;
 
         string tstr = DateTime.Now.ToString("ddHHmmssffff");
-        string brokerId = _no_brokerkey ? null : id0 + Global.auth.packerId + "-" + tstr;
+        string brokerId = _no_brokerkey ? null : brokerIdPrefix + Global.auth.packerId + "-" + tstr;
 
         BinanceRestClient client = new BinanceRestClient();
 
@@ -855,7 +855,7 @@ public class ClsBrokerBinance : ClsBroker
         decimal price = order.price;
 
         string tstr = DateTime.Now.ToString("ddHHmmssffff");
-        string orderId = _no_brokerkey ? null : id0 + Global.auth.packerId + "-" + tstr;
+        string brokerId = _no_brokerkey ? null : brokerIdPrefix + Global.auth.packerId + "-" + tstr;
 
         BinanceRestClient client = new BinanceRestClient();
 
@@ -868,7 +868,7 @@ public class ClsBrokerBinance : ClsBroker
                 {
                     var info = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, bs,
                         FuturesOrderType.Limit, qty, price, null, TimeInForce.GoodTillCanceled, null,
-                        orderId);
+                        brokerId);
                     ValidateInfo(info.Success, info.Error);
 
                     AddServerInfo($"Limit Order: {info.Data.Id} {info.Data.ClientOrderId}");
